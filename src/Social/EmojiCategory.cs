@@ -1,0 +1,15 @@
+namespace Lanvodex.Social;
+
+/// <summary>
+/// Groups for the emoji picker.
+/// </summary>
+public enum EmojiCategory
+{
+    Smileys,
+    People,
+    Animals,
+    Food,
+    Activities,
+    Objects,
+    Symbols,
+}
