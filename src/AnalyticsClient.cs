@@ -108,7 +108,7 @@ public static class AnalyticsClient
         try
         {
             using var request = new HttpRequestMessage(
-                HttpMethod.Post, $"https://analytics.example/rest/v1/{table}");
+                HttpMethod.Post, $"{SupabaseAuthClient.SupabaseUrl}/rest/v1/{table}");
             request.Content = new StringContent(
                 JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             // Both the apikey header and the bearer token are sent: the first names the project,
@@ -136,7 +136,7 @@ public static class AnalyticsClient
             // Same headers and error handling as PostAsync; the path carries the row filter as
             // well as the table.
             using var request = new HttpRequestMessage(
-                HttpMethod.Patch, $"https://analytics.example/rest/v1/{tableAndFilter}");
+                HttpMethod.Patch, $"{SupabaseAuthClient.SupabaseUrl}/rest/v1/{tableAndFilter}");
             request.Content = new StringContent(
                 JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             request.Headers.Add("apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY");

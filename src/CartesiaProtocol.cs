@@ -19,11 +19,15 @@ public static class CartesiaProtocol
     public const string ApiVersion = "2026-08-14";
     public const int SampleRate = 24000;
 
+    /// <summary>The socket's base address (setting LANVODEX_CARTESIA_URL).</summary>
+    public static string SocketBase { get; set; } =
+        Environment.GetEnvironmentVariable("LANVODEX_CARTESIA_URL") ?? "wss://api.cartesia.ai";
+
     /// <summary>
     /// The token is escaped because it travels in the query string.
     /// </summary>
     public static Uri SocketUri(string token) =>
-        new($"wss://api.cartesia.ai/tts/websocket?cartesia_version={ApiVersion}&access_token={Uri.EscapeDataString(token)}");
+        new($"{SocketBase}/tts/websocket?cartesia_version={ApiVersion}&access_token={Uri.EscapeDataString(token)}");
 
     /// <summary>Outbound generate message. <paramref name="continueContext"/> sets the message's continue flag.</summary>
     public static string BuildGenerate(string model, string voiceId, string? language, double? speed,

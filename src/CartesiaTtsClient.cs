@@ -300,7 +300,7 @@ public sealed class CartesiaTtsClient
     {
         var request = new HttpRequestMessage(
             HttpMethod.Post,
-            "https://functions.example/functions/v1/" + function)
+            SupabaseAuthClient.SupabaseUrl + "/functions/v1/" + function)
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json"),
             // The signed-in bearer, so spend is metered per user.

@@ -39,7 +39,7 @@ public static class ConsentGateClient
         {
             // When a client version is given, it is escaped so a version such as "1.2 beta"
             // arrives as one query value.
-            var url = "https://api.example/functions/v1/check-tos-consent";
+            var url = SupabaseAuthClient.SupabaseUrl + "/functions/v1/check-tos-consent";
             if (!string.IsNullOrEmpty(clientVersion))
                 url += "?clientVersion=" + Uri.EscapeDataString(clientVersion);
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -106,7 +106,7 @@ public static class ConsentGateClient
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.example/functions/v1/accept-tos");
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseAuthClient.SupabaseUrl + "/functions/v1/accept-tos");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AuthStore.Current!.AccessToken);
             request.AddLanvodexHeaders(identity);
             request.Content = new StringContent("{}", Encoding.UTF8, "application/json");

@@ -17,7 +17,7 @@ public static class DeleteAccountClient
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                "https://project.supabase.example/functions/v1/delete-account");
+                SupabaseAuthClient.SupabaseUrl + "/functions/v1/delete-account");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AuthStore.Current.AccessToken);
             SupabaseAuthClient.ApplyRegionPin(req);
             var resp = await Http.SendAsync(req);

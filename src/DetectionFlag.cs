@@ -27,7 +27,7 @@ public static class Dota2DetectionFlagClient
             return new Dota2DetectionReportResult(false, false);
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://backend.example/functions/v1/mark-dota2-detected");
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseAuthClient.SupabaseUrl + "/functions/v1/mark-dota2-detected");
             request.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AuthStore.Current.AccessToken);
             // Region pinning is applied last, after the auth and app headers are set.

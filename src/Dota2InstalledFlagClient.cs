@@ -35,7 +35,7 @@ public static class Dota2InstalledFlagClient
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Post,
-                "https://backend-project.example/functions/v1/report-dota2-installed")
+                SupabaseAuthClient.SupabaseUrl + "/functions/v1/report-dota2-installed")
             {
                 Content = new StringContent(
                     JsonSerializer.Serialize(new { installed }), Encoding.UTF8, "application/json")

@@ -102,7 +102,7 @@ public sealed class Loc : INotifyPropertyChanged
             string fileCode = LanguageCatalog.LangFileCode(_uiLanguageCode);
             // For example, file code "fr" queries "en,fr". English alone queries just "en".
             string langs = fileCode == "en" ? "en" : "en," + fileCode;
-            string url = $"{"https://translations.example"}/rest/v1/ui_translations"
+            string url = $"{SupabaseAuthClient.SupabaseUrl}/rest/v1/ui_translations"
                        + $"?product=in.(shared,{_product})&language=in.({langs})&select=product,language,key,value";
             using HttpRequestMessage req = new(HttpMethod.Get, url);
             req.Headers.Add("apikey", "<SUPABASE_PUBLISHABLE_KEY>");

@@ -103,7 +103,7 @@ public static class PlayerMemoryClient
         if (!await AuthStore.EnsureValidAsync()) return null;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://cloud-project.example/functions/v1/player-memory");
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseAuthClient.SupabaseUrl + "/functions/v1/player-memory");
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AuthStore.Current!.AccessToken);
             request.AddLanvodexHeaders(identity);
@@ -127,7 +127,7 @@ public static class PlayerMemoryClient
         if (!await AuthStore.EnsureValidAsync()) return false; // signed-out = no-op
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://cloud-project.example/functions/v1/player-memory");
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseAuthClient.SupabaseUrl + "/functions/v1/player-memory");
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AuthStore.Current!.AccessToken);
             request.AddLanvodexHeaders(identity);

@@ -37,8 +37,12 @@ public static class RealtimeProtocol
     public const int SampleRate = 24000;
     public const string DefaultModel = "gpt-realtime-2.1-mini";
 
+    /// <summary>The socket's base address (setting LANVODEX_REALTIME_URL).</summary>
+    public static string SocketBase { get; set; } =
+        Environment.GetEnvironmentVariable("LANVODEX_REALTIME_URL") ?? "wss://api.openai.com";
+
     public static Uri SocketUri(string model)
-        => new("wss://api.openai.com/v1/realtime?model=" + Uri.EscapeDataString(model));
+        => new(SocketBase + "/v1/realtime?model=" + Uri.EscapeDataString(model));
 
     /// <summary>The single approved auth path: WebSocket subprotocols only, never headers or URL key.</summary>
     public static IReadOnlyList<string> Subprotocols(string bearer)

@@ -14,6 +14,10 @@ namespace Lanvodex;
 public static class SupabaseAuthClient
 {
     public const string ProjectUrl = "https://auth-project.example";
+
+    /// <summary>The backend's base address (setting LANVODEX_SUPABASE_URL); every URL is built on it at call time.</summary>
+    public static string SupabaseUrl { get; set; } =
+        Environment.GetEnvironmentVariable("LANVODEX_SUPABASE_URL") ?? ProjectUrl;
     public const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
 
     private static readonly HttpClient Http = new();
@@ -161,7 +165,7 @@ public static class SupabaseAuthClient
         try
         {
             var redirectUri = $"http://127.0.0.1:{boundPort}/callback";
-            var authorizeUrl = $"{ProjectUrl}/auth/v1/authorize"
+            var authorizeUrl = $"{SupabaseUrl}/auth/v1/authorize"
                 + $"?provider=google"
                 + $"&redirect_to={Uri.EscapeDataString(redirectUri)}"
                 + $"&code_challenge={challenge}"
@@ -309,7 +313,7 @@ public static class SupabaseAuthClient
     {
         try
         {
-            string path = "https://auth-project.example/auth/v1/recover" +
+            string path = SupabaseUrl + "/auth/v1/recover" +
                           "?redirect_to=" + Uri.EscapeDataString(PasswordResetRedirectUrl);
             using var request = new HttpRequestMessage(HttpMethod.Post, path);
             request.Content = new StringContent(JsonSerializer.Serialize(new { email }), Encoding.UTF8, "application/json");
@@ -330,7 +334,7 @@ public static class SupabaseAuthClient
     {
         try
         {
-            const string url = "https://auth-project.example/functions/v1/check-email-confirmed";
+            string url = SupabaseUrl + "/functions/v1/check-email-confirmed";
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Content = new StringContent(JsonSerializer.Serialize(new { email }), Encoding.UTF8, "application/json");
             ApplyRegionPin(request);
@@ -353,7 +357,7 @@ public static class SupabaseAuthClient
         Uri? uri = null;
         try
         {
-            const string resolveUrl = "https://auth-project.example/functions/v1/resolve-login";
+            string resolveUrl = SupabaseUrl + "/functions/v1/resolve-login";
             using var request = new HttpRequestMessage(HttpMethod.Post, resolveUrl);
             request.Content = new StringContent(JsonSerializer.Serialize(new { identifier }), Encoding.UTF8, "application/json");
             // The URI is captured before sending so the failure report below can name it.
@@ -383,7 +387,7 @@ public static class SupabaseAuthClient
         Uri? uri = null;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, ProjectUrl + path);
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseUrl + path);
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             request.Headers.Add("apikey", AnonKey);
             uri = request.RequestUri;

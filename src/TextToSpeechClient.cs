@@ -7,7 +7,7 @@ namespace Lanvodex;
 
 public class TextToSpeechClient
 {
-    private const string FunctionsBaseUrl = "https://tts-proxy.example/functions/v1/";
+    private static string FunctionsBaseUrl => SupabaseAuthClient.SupabaseUrl + "/functions/v1/";
 
     /// <summary>
     /// One client is shared by every instance so connections are pooled and reused across calls.

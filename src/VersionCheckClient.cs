@@ -90,7 +90,7 @@ namespace Lanvodex
             {
                 using var request = new HttpRequestMessage(
                     HttpMethod.Get,
-                    "https://backend.example/functions/v1/version");
+                    SupabaseAuthClient.SupabaseUrl + "/functions/v1/version");
                 request.Headers.Authorization = new AuthenticationHeaderValue(
                     "Bearer", AuthStore.Current.AccessToken);
                 request.AddLanvodexHeaders(identity);
@@ -186,7 +186,7 @@ namespace Lanvodex
             {
                 using var request = new HttpRequestMessage(
                     HttpMethod.Get,
-                    "https://backend.example/functions/v1/app-version");
+                    SupabaseAuthClient.SupabaseUrl + "/functions/v1/app-version");
                 request.Headers.Add("apikey", anonKey);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", anonKey);
                 request.AddLanvodexHeaders(identity);

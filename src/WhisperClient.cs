@@ -43,7 +43,7 @@ public class WhisperClient
             return new TranscribeResult { Text = $"[Not logged in - please restart {_identity.DisplayName} and sign in.]" };
 
         // Optional language hint passed on to the transcription endpoint.
-        string url = "https://project.example/functions/v1/transcribe";
+        string url = SupabaseAuthClient.SupabaseUrl + "/functions/v1/transcribe";
         if (!string.IsNullOrEmpty(languageCode))
             url += "?language=" + Uri.EscapeDataString(languageCode);
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Lanvodex.Capture;
 
 namespace Lanvodex.Social;
 

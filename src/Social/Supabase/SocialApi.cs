@@ -82,7 +82,7 @@ internal sealed class SocialApi
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://social-backend.example/functions/v1/" + function)
+            using var request = new HttpRequestMessage(HttpMethod.Post, SupabaseAuthClient.SupabaseUrl + "/functions/v1/" + function)
             {
                 Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
             };

@@ -39,7 +39,8 @@ public sealed class SupabaseRealtimeClient : IDisposable
     {
         // The ws URL is the http one with its scheme swapped.
         string ws = projectUrl.TrimEnd('/')
-            .Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase);
+            .Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase)
+            .Replace("http://", "ws://", StringComparison.OrdinalIgnoreCase);
         _endpoint = new Uri(ws + "/realtime/v1/websocket?apikey="
             + Uri.EscapeDataString(apiKey) + "&vsn=1.0.0");
         _getAccessToken = getAccessToken;
