@@ -15,7 +15,6 @@ internal static class Shell
     {
         // The program's files (session, memory, logs) go under a folder of this run's own.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("lanvodex-tests").FullName);
-        Environment.SetEnvironmentVariable("APPDATA", Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
     }
 
     private static readonly Lazy<string> BackendUrl = new(() =>
