@@ -36,6 +36,7 @@ public static partial class Program
             AddSpeechCommands();
             AddHearingCommands();
             AddSocialCommands();
+            AddLiveSocialCommands();
         }
         foreach (var start in Starts) await start();
         Say("Lanvodex: type a command, help lists them, quit ends.");
@@ -98,4 +99,5 @@ public static partial class Program
     static partial void AddSpeechCommands();
     static partial void AddHearingCommands();
     static partial void AddSocialCommands();
+    static partial void AddLiveSocialCommands();
 }

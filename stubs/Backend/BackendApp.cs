@@ -24,6 +24,7 @@ public static partial class BackendApp
         MapAccount(app);
         MapChat(app);
         MapSpeech(app);
+        MapHearing(app);
         MapSocial(app);
         return app;
     }
@@ -32,5 +33,6 @@ public static partial class BackendApp
     static partial void MapAccount(WebApplication app);
     static partial void MapChat(WebApplication app);
     static partial void MapSpeech(WebApplication app);
+    static partial void MapHearing(WebApplication app);
     static partial void MapSocial(WebApplication app);
 }
