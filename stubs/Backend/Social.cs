@@ -20,7 +20,7 @@ public static partial class BackendApp
 
     private const int FriendLimit = 200, RequestDays = 14, OfflineAfterSeconds = 150;
     private const int EmailInvitesPerHour = 3, EmailInvitesPerWeek = 10;
-    private const string CodeChars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+    private const string CodeChars = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
 
     internal sealed class SocialUser
     {
@@ -81,16 +81,16 @@ public static partial class BackendApp
         if (SocialUsers.TryGetValue(id, out var s)) return s;
         if (!Users.TryGetValue(id, out var user)) return null;
         string name = user.Username.Length > 0 ? user.Username : user.Email.Split('@')[0];
-        return SocialUsers[id] = new SocialUser { Id = id, Name = name, Code = NewCode(FriendCodeOf) };
+        return SocialUsers[id] = new SocialUser { Id = id, Name = name, Code = NewCode(FriendCodeOf, grouped: true) };
     }
 
-    /// <summary>A fresh code of eight unambiguous characters, shown as XXXX-XXXX, unused by <paramref name="taken"/>.</summary>
-    private static string NewCode(Func<string, object?> taken)
+    /// <summary>A fresh code of eight characters without look-alikes, not yet <paramref name="taken"/>; a friend code is grouped as ABCD-EFGH.</summary>
+    private static string NewCode(Func<string, object?> taken, bool grouped = false)
     {
         string code;
-        do code = string.Concat(Enumerable.Range(0, 8).Select(i => (i == 4 ? "-" : "") + CodeChars[RandomNumberGenerator.GetInt32(CodeChars.Length)]));
+        do code = RandomNumberGenerator.GetString(CodeChars, 8);
         while (taken(code) != null);
-        return code;
+        return grouped ? code[..4] + "-" + code[4..] : code;
     }
 
     /// <summary>The comparison key of a code: upper case, letters and digits only.</summary>
@@ -222,12 +222,12 @@ public static partial class BackendApp
         switch (Str(body, "action"))
         {
             case "regenerate_code":
-                me.Code = NewCode(FriendCodeOf);
+                me.Code = NewCode(FriendCodeOf, grouped: true);
                 return new JsonObject { ["code"] = me.Code };
             case "send":
                 if (Str(body, "code") is { } code)
                 {
-                    Need(CodeKey(code).Length == 8, "CodeInvalid");
+                    Need(CodeKey(code) is { Length: 8 } key && key.All(CodeChars.Contains), "CodeInvalid");
                     SendFriendRequest(me, FriendCodeOf(code), "code");
                 }
                 else
