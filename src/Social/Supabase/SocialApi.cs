@@ -26,17 +26,24 @@ internal sealed class SocialApi
 
     /// <summary>
     /// Signed-in call. Refreshes the session first unless told not to; without a refresh the
-    /// current session must still be valid for at least a minute.
+    /// current session must still be valid for at least a minute. With retryAllowed, transport
+    /// failures are retried as in <see cref="CallWithTokenAsync"/>; authenticated: false sends no
+    /// session at all.
     /// </summary>
-    public async Task<Reply> CallAsync(string function, object? body, bool refreshToken = true)
+    public async Task<Reply> CallAsync(string function, object? body, bool refreshToken = true,
+        bool retryAllowed = false, bool authenticated = true)
     {
+        if (!authenticated) return await SendAsync(function, body, null).ConfigureAwait(false);
         var fresh = refreshToken
             ? await AuthStore.EnsureValidAsync().ConfigureAwait(false)
             : AuthStore.Current is { } c && DateTimeOffset.UtcNow < c.ExpiresAt.AddMinutes(-1);
         if (!fresh) return new Reply(default, SocialError.NotSignedIn);
         // Current is non-null here: EnsureValidAsync returning true, or the pattern match above,
         // has just shown a session exists.
-        return await SendAsync(function, body, AuthStore.Current!.AccessToken).ConfigureAwait(false);
+        string token = AuthStore.Current!.AccessToken;
+        return retryAllowed
+            ? await CallWithTokenAsync(function, body, token).ConfigureAwait(false)
+            : await SendAsync(function, body, token).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -78,7 +85,7 @@ internal sealed class SocialApi
         return last;
     }
 
-    private async Task<Reply> SendAsync(string function, object? body, string accessToken)
+    private async Task<Reply> SendAsync(string function, object? body, string? accessToken)
     {
         try
         {
@@ -86,7 +93,7 @@ internal sealed class SocialApi
             {
                 Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
             };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            if (accessToken != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             request.AddLanvodexHeaders(_identity);
             SupabaseAuthClient.ApplyRegionPin(request);
             using var response = await Http.SendAsync(request).ConfigureAwait(false);
@@ -287,7 +294,7 @@ internal static class SocialJson
         Str(e, "game"), Int(e, "memberCount"), Time(e, "createdAt"), Time(e, "expiresAt"),
         Str(e, "fromAvatarUrl"));
 
-    public static (Party Party, string Code, IReadOnlyList<(Guid Id, bool Online, string? Game, bool Away, DateTimeOffset? AwaySince)> Presence) Party(JsonElement e)
+    public static (Party party, string Code, IReadOnlyList<(Guid userId, bool online, string? game, bool awayFlag, DateTimeOffset? awaySince)> Presence) Party(JsonElement e)
     {
         var owner = Id(e, "ownerId");
         var members = new List<PartyMember>();

@@ -62,9 +62,9 @@ internal sealed class SupabaseFriendsService : IFriendsService
 
     public async Task<SocialResult> RefreshAsync()
     {
-        var r = await b.Api.CallAsync("social-bootstrap", new { sections = new[] { "profile", "friends", "requests", "blocked" } }).ConfigureAwait(false);
+        var r = await b.Api.CallAsync("social-bootstrap", new { parts = new[] { "profile", "friends", "requests", "blocked" } }).ConfigureAwait(false);
         if (!r.Ok) return r.Error;
-        b.Apply(r.Body, ["profile", "friends", "requests", "blocked"]);
+        b.Apply(r.Body, ["profile", "friends", "requests", "blocked"], initial: false);
         return SocialResult.Success;
     }
 

@@ -320,7 +320,7 @@ public sealed class SupabaseSocialBackend : IDisposable
             if (CurrentParty == null || (partyId != null && partyId != CurrentParty.Id)) return;
         }
         // Any reason other than "kicked", including null, is reported as the user leaving.
-        ExitParty(reason == "kicked" ? PartyEndReason.Kicked : PartyEndReason.YouLeft);
+        ExitParty(reason == "kicked" ? PartyEndReason.YouWereKicked : PartyEndReason.YouLeft);
     }
 
     /// <summary>Coalesces rapid pushes into one re-read per 150 ms, running on the thread pool — never the socket's
