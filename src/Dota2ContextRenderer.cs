@@ -471,6 +471,7 @@ public static class Dota2ContextRenderer
         ["queenofpain"] = "Queen of Pain",
         ["doom_bringer"] = "Doom",
         ["antimage"] = "Anti-Mage",
+        ["abyssal_underlord"] = "Underlord",
         ["vengefulspirit"] = "Vengeful Spirit",
         ["rattletrap"] = "Clockwerk",
         ["necrolyte"] = "Necrophos",

@@ -63,7 +63,7 @@ public static class WowContextRenderer
         if (!string.IsNullOrEmpty(snap.Realm))
             sb.AppendLine("Realm: " + snap.Realm + (!string.IsNullOrEmpty(snap.Region) ? " (" + snap.Region + " region)" : ""));
         if (!string.IsNullOrEmpty(snap.Spec))
-            sb.AppendLine($"Current Specc: {snap.Spec}");
+            sb.AppendLine($"Current Spec: {snap.Spec}");
         // A zero or negative item level is treated as unknown and left out.
         if (snap.AverageItemLevel is { } ilvl && ilvl > 0)
             sb.AppendLine($"Average item level: {snap.AverageItemLevel:0.#}");
@@ -102,9 +102,9 @@ public static class WowContextRenderer
     private static string BuildAgingNote(WowCharacterSnapshot snap, DateTime nowUtc)
     {
         // Clamped at zero so a file time ahead of nowUtc never prints a negative age. Whole
-        // minutes are truncated, so 1m59s still reads "just synced".
+        // minutes are truncated, so 1m59s still reads "just now".
         var minutes = Math.Max(0, (int)(nowUtc - snap.FileWriteUtc).TotalMinutes);
-        return minutes < 2 ? "just synced" : $"synced ~{minutes} minute(s) ago";
+        return minutes < 2 ? "just now" : $"~{minutes} minute(s) ago";
     }
 
     /// Renders the data of every requested WowContextTriggers.WowSections flag; returns null when

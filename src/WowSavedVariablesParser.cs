@@ -384,9 +384,9 @@ public static class WowSavedVariablesParser
 
     private static string UnescapeLuaString(string s)
     {
-        // Only \", \\ and \n are handled; other escapes keep their backslash. "\\\\\"" order
-        // matters: unescaping quotes first can misread a literal backslash before a quote.
-        return s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n");
+        // Only \", \\ and \n are handled, in one pass so that an escaped backslash before an
+        // "n" stays a backslash; other escapes keep their backslash.
+        return Regex.Replace(s, @"\\([""\\n])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
     }
 
     private static int FindKeyedBlockStart(string text, string keyName, int startIndex)
