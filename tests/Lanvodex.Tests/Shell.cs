@@ -46,6 +46,7 @@ internal static class Shell
     /// <summary>Types the lines into the command loop and returns all it printed.</summary>
     public static async Task<string> RunAsync(params string[] lines)
     {
+        UseBackend();
         var output = new StringWriter();
         await Program.RunAsync(new StringReader(string.Join("\n", lines) + "\n"), output);
         return output.ToString();
