@@ -44,7 +44,7 @@ namespace Lanvodex
             // completes pcm so this task can end.
             Task playTask = _sink != null
                 ? Task.Run(() => _sink(pcm))
-                : Task.Run(() => WavPlayer.PlayStreaming(pcm, outputDeviceName: _p.OutputDeviceName));
+                : Task.Run(() => WavPlayer.PlayStreaming(pcm, CartesiaProtocol.SampleRate, 1, 16, _p.OutputDeviceName));
 
             var runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             try
@@ -173,7 +173,7 @@ namespace Lanvodex
                     while (current != null && !receiveTask.IsCompleted)
                     {
                         await tx.SendAsync(
-                            CartesiaProtocol.BuildGenerate(_p.Model, _p.VoiceId, _p.LanguageCode, _p.Speed, contextId, current, continue_: true),
+                            CartesiaProtocol.BuildGenerate(_p.Model, _p.VoiceId, _p.LanguageCode, _p.Speed, contextId, current, continueContext: true),
                             runCts.Token).ConfigureAwait(false);
                         result.CharsSent += current.Length;
                         result.ChunkCount++;
@@ -184,7 +184,7 @@ namespace Lanvodex
                     if (!runCts.IsCancellationRequested && !receiveTask.IsCompleted)
                     {
                         await tx.SendAsync(
-                            CartesiaProtocol.BuildGenerate(_p.Model, _p.VoiceId, _p.LanguageCode, _p.Speed, contextId, "", continue_: false),
+                            CartesiaProtocol.BuildGenerate(_p.Model, _p.VoiceId, _p.LanguageCode, _p.Speed, contextId, "", continueContext: false),
                             runCts.Token).ConfigureAwait(false);
                         // The finish clock restarts here so the time spent sending chunks is not
                         // counted against FinishTimeout.

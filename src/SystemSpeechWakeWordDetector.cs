@@ -24,7 +24,7 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
 
     private readonly WakeWordOptions _options;
     private readonly SpeechRecognitionEngine? _engine;
-    private RecognizerAudioStream? _stream;
+    private BlockingPcmStream? _stream;
     private bool _running;
 
     /// <summary>Called with a diagnostic line for every result the recognizer produces.</summary>
@@ -107,7 +107,7 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
 
         // A fresh stream is needed on each Start, because a completed stream drops every later
         // chunk.
-        _stream = new RecognizerAudioStream();
+        _stream = new BlockingPcmStream();
         _engine.SetInputToAudioStream(_stream,
             new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
         _engine.RecognizeAsync(RecognizeMode.Multiple);

@@ -15,4 +15,10 @@ public enum TtsFailureKind
     VoiceNotFound,
     Timeout,
     VoiceAllowance,
+    VoiceOutage,
+    Streaming,
+    SocketClosed,
+    VoiceUnavailable,
+    MalformedRequest,
+    Other,
 }

@@ -6,11 +6,11 @@ using System.Threading;
 namespace Lanvodex;
 
 /// <summary>
-/// A read-only, endless stream the recognizer pulls from; pushed chunks are
+/// A read-only, endless stream the recognizer or a speech player pulls from; pushed chunks are
 /// queued and <see cref="Read"/> blocks until data arrives or the stream is
 /// completed.
 /// </summary>
-internal sealed class RecognizerAudioStream : Stream
+internal sealed class BlockingPcmStream : Stream
 {
     private readonly object _lock = new();
     private readonly Queue<byte[]> _chunks = new();
