@@ -89,7 +89,7 @@ public static partial class BackendApp
                 if (JsonNode.Parse(message.ToArray()) is JsonObject frame) lock (SocialGate) HandleFrame(connection, frame);
             }
         }
-        catch (Exception e) when (e is WebSocketException or OperationCanceledException or System.Text.Json.JsonException) { }
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException or System.Text.Json.JsonException) { }
         finally
         {
             lock (SocialGate) RealtimeConnections.Remove(connection);
