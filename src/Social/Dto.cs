@@ -19,5 +19,5 @@ public enum SocialError
     CodeInvalid, SelfAdd, AlreadyFriends, RequestPending, FriendLimitReached,
     DisplayNameInvalid, AlreadyInParty, NotInParty, NotOwner, PartyFull,
     PartyLocked, InviteExpired, InviteInvalid, WingmanDisabled, MessageTooLong,
-    VoiceUnavailable, PartyTooSmall, InvalidEmail, OwnEmail, SendFailed,
+    VoiceUnavailable, PartyTooSmall, InvalidEmail, OwnEmail, SendFailed, Unknown,
 }

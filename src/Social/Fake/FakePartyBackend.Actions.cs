@@ -306,7 +306,7 @@ public sealed partial class FakePartyBackend
             party.Locked = !party.Locked;
             // The line names the current owner, or is empty if there is none.
             string byName = party.Members.FirstOrDefault(m => m.IsOwner)?.DisplayName ?? "";
-            line = SysLine(party.Locked ? PartySystemEvent.LockEnabled : PartySystemEvent.LockDisabled, byName);
+            line = SysLine(party.Locked ? PartySystemEvent.Locked : PartySystemEvent.Unlocked, byName);
         }
         PostToParty(line, false);
         RaisePartyChanged();
@@ -437,7 +437,7 @@ public sealed partial class FakePartyBackend
         // The canned text is split into a lead paragraph and a card body; the card is the message
         // text and the lead is a separate field.
         var (lead, card) = SharedReplyText.Split(CannedSharedReply);
-        PostToParty(new PartyMessage(Guid.NewGuid(), PartyMessageKind.SharedReasoning, DateTimeOffset.UtcNow,
+        PostToParty(new PartyMessage(Guid.NewGuid(), PartyMessageKind.SharedReply, DateTimeOffset.UtcNow,
             mate, name, card, null, null, null, WingmanContextSource.None, "Dota 2", lead, null, null, null), true);
     }
 
@@ -482,7 +482,7 @@ public sealed partial class FakePartyBackend
         {
             // The frame index steps by 3 so neighbouring images in the group differ visibly.
             var upload = PartyMediaEncoder.EncodeStill(SampleCaptureJpeg(1600, 900, i * 3),
-                i % 2 == 0 ? PartyCaptureType.Screenshot : PartyCaptureType.Clip);
+                i % 2 == 0 ? PartyCaptureType.Screenshot : PartyCaptureType.LastScene);
             var msg = new PartyMessage(Guid.NewGuid(), PartyMessageKind.Image, DateTimeOffset.UtcNow,
                 mate, name, i == count - 1 ? caption ?? "rate my builds, top to bottom" : "", null, null, null,
                 WingmanContextSource.None, null, null, null, null,

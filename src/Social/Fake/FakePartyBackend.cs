@@ -388,8 +388,8 @@ public sealed partial class FakePartyBackend
     {
         // Only Online, InDota2, InWoW and the two away presets count as online; every other preset
         // is offline.
-        p.Online = presence is FakePresence.Online or FakePresence.InDota2 or FakePresence.InWoW or FakePresence.AwayJustNow or FakePresence.Away12Min;
-        p.Away = presence is FakePresence.AwayJustNow or FakePresence.Away12Min;
+        p.Online = presence is FakePresence.Online or FakePresence.InDota2 or FakePresence.InWoW or FakePresence.AwayChosen or FakePresence.Away12Min;
+        p.Away = presence is FakePresence.AwayChosen or FakePresence.Away12Min;
         // AwayJustNow leaves AwaySince null, while Away12Min backdates it by 12 minutes.
         p.AwaySince = presence switch
         {

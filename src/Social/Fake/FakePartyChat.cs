@@ -49,7 +49,7 @@ internal sealed class FakePartyChat : IPartyChat
             me = b.Me.DisplayName;
         }
         b.PostToParty(new PartyMessage(Guid.NewGuid(), PartyMessageKind.Text, DateTimeOffset.UtcNow,
-            b.MeId, me, body), ephemeral: false);
+            b.MeId, me, body), countsAsUnread: false);
         return SocialResult.Success;
     }
 
@@ -65,7 +65,7 @@ internal sealed class FakePartyChat : IPartyChat
         }
         var (title, body) = SharedReplyText.Split(replyText);
         b.PostToParty(new PartyMessage(Guid.NewGuid(), PartyMessageKind.SharedReply, DateTimeOffset.UtcNow,
-            b.MeId, me, body, EventType: sourceGame, KeywordPhrase: title), ephemeral: false);
+            b.MeId, me, body, SharedSourceGame: sourceGame, SharedTitle: title), countsAsUnread: false);
         return SocialResult.Success;
     }
 
@@ -82,7 +82,7 @@ internal sealed class FakePartyChat : IPartyChat
             me = b.Me.DisplayName;
         }
         b.PostToParty(new PartyMessage(Guid.NewGuid(), PartyMessageKind.Wingman, DateTimeOffset.UtcNow,
-            null, "Wingman", text.Trim(), b.MeId, me, game, context), ephemeral: false);
+            null, "Wingman", text.Trim(), b.MeId, me, game, context), countsAsUnread: false);
         return SocialResult.Success;
     }
 
@@ -118,7 +118,7 @@ internal sealed class FakePartyChat : IPartyChat
                 image.Bytes.Length, image.CaptureType, group));
         // Bytes are kept by message id so GetImageAsync can serve them later.
         lock (b.Gate) b.Images[msg.Id] = image.Bytes;
-        b.PostToParty(msg, ephemeral: false);
+        b.PostToParty(msg, countsAsUnread: false);
         return SocialResult.Success;
     }
 

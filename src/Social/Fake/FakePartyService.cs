@@ -80,7 +80,7 @@ internal sealed class FakePartyService : IPartyService
             // it.
             if (b.CurrentParty is not null) return SocialError.AlreadyInParty;
             party = b.NewParty(b.MeId);
-            party.Members.Add(b.MyMember(leader: true));
+            party.Members.Add(b.MyMember(owner: true));
             party.History.Add(b.SysLine(PartySystemEvent.PartyCreated, b.Me.DisplayName));
         }
         b.EnterParty(party);
@@ -172,7 +172,7 @@ internal sealed class FakePartyService : IPartyService
 
         lock (b.Gate)
         {
-            party.Members.Add(b.MyMember(leader: false));
+            party.Members.Add(b.MyMember(owner: false));
             joinedNotice = b.SysLine(PartySystemEvent.MemberJoined, b.Me.DisplayName);
             party.History.Add(joinedNotice);
         }
@@ -257,9 +257,9 @@ internal sealed class FakePartyService : IPartyService
             // Changed. The wingman switch below follows the same rule.
             if (p.Locked == locked) return SocialResult.Success;
             p.Locked = locked;
-            notice = b.SysLine(locked ? PartySystemEvent.PartyLocked : PartySystemEvent.PartyUnlocked, b.Me.DisplayName);
+            notice = b.SysLine(locked ? PartySystemEvent.Locked : PartySystemEvent.Unlocked, b.Me.DisplayName);
         }
-        b.PostToParty(notice, ephemeral: false);
+        b.PostToParty(notice, countsAsUnread: false);
         RaiseChanged();
         return SocialResult.Success;
     }
@@ -278,7 +278,7 @@ internal sealed class FakePartyService : IPartyService
             notice = b.SysLine(enabled ? PartySystemEvent.WingmanEnabled : PartySystemEvent.WingmanDisabled,
                 b.Me.DisplayName);
         }
-        b.PostToParty(notice, ephemeral: false);
+        b.PostToParty(notice, countsAsUnread: false);
         RaiseChanged();
         return SocialResult.Success;
     }

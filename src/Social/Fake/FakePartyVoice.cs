@@ -348,9 +348,9 @@ internal sealed class FakePartyVoice : IPartyVoice
     {
         lock (_lock)
         {
-            // Any state but Idle counts as joined, so network changes afterwards move this voice
+            // Any state but Disconnected counts as joined, so network changes afterwards move this voice
             // between Reconnecting and Connected.
-            _joined = state != VoiceState.Idle;
+            _joined = state != VoiceState.Disconnected;
         }
 
         SetState(state);
