@@ -595,7 +595,7 @@ public static class ProfileStore
         string tags = characteristicsTag.Length > 0 ? characteristicsTag + " " : "";
         string rawLine = string.IsNullOrEmpty(assistantGist)
             ? $"[{DateTime.Now:yyyy-MM-dd HH:mm}] {tags}{CollapseWhitespace(userMessage)}"
-            : $"[{DateTime.Now:yyyy-MM-dd HH:mm}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {assistantGist}";
+            : $"[{DateTime.Now:yyyy-MM-dd HH:mm}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {CollapseWhitespace(assistantGist)}";
 
         EnsureCacheScope();
         // The per-game path needs both names; a process name without a friendly name goes to the
