@@ -13,7 +13,6 @@ public static partial class Program
     private static readonly OpenAiChatClient ChatClient = new();
     private static readonly List<ChatMessage> ChatWindow = new();
     private const int ChatWindowSize = 12, GistChars = 240;
-    private static readonly KnownProcessDetector RunningSoftware = new(KnownSoftwareCatalog.Catalog);
     private static readonly SemaphoreSlim AppSessionGate = new(1, 1);
     private const string SteamSyncTip = "Tip: sync your Steam match history so draft advice counts the games you played before.";
 
@@ -39,6 +38,11 @@ public static partial class Program
         ProfileStore.MigrateIfNeeded();
         OnStart(async () =>
         {
+            // Each run starts a new chat, and reports Dota 2 again when it first sees it.
+            ChatWindow.Clear();
+            _chatSessionId = _acceptedOfferId = null;
+            _openOffer = null;
+            _dota2Reported = false;
             _chatWatch = new CancellationTokenSource();
             await WatchAppAsync();
             _ = WatchAppLoopAsync(_chatWatch.Token);
@@ -58,6 +62,7 @@ public static partial class Program
         Add("ask", "ask <text>: asks the assistant, with the live game and your memory", async rest =>
         {
             if (rest.Length == 0) { Say("usage: ask <text>"); return; }
+            await WatchAppAsync();
             var live = ReadLiveGame(rest);
             var offer = _openOffer;
             string? accepted = _acceptedOfferId;
@@ -109,7 +114,6 @@ public static partial class Program
 
             ProfileStore.RecordExchange(live.Game ?? "", live.Game ?? "", rest, ReplyGist.Truncate(reply.Text, GistChars), _chatSessionId);
             await CompactMemoryAsync(live.Game);
-            await WatchAppAsync();
             await AnalyticsClient.TrackAsync("chat_turn", _appSessionId, reply.SessionId, reply.UsageEventId, "ask", live.Game,
                 (int)clock.ElapsedMilliseconds, new { depth = _depth, inputTokens = reply.InputTokens, outputTokens = reply.OutputTokens });
         });
@@ -217,19 +221,21 @@ public static partial class Program
         });
     }
 
-    /// <summary>The live game for a turn: Dota 2 while its feed is fresh, else a fresh WoW character,
-    /// with the known software running now.</summary>
+    /// <summary>The live game for a turn: Dota 2 while its feed is current (the blocks <c>dota2</c>
+    /// prints), else a current WoW character with the sections the question asks about; and the
+    /// known software running now.</summary>
     private static LiveGame ReadLiveGame(string text)
     {
         var now = DateTime.UtcNow;
         var dota = Dota2MatchState.Snapshot();
-        string? live = Dota2ContextRenderer.Render(dota, now), game = live != null ? "Dota 2" : null;
+        bool dotaLive = Dota2ContextRenderer.Render(dota, now) != null;
+        string? game = dotaLive ? "Dota 2" : null;
         var context = new List<string>();
         Dictionary<string, string>? wow = null;
         foreach (var flavor in WowGames.All)
         {
             var snap = WowCharacterState.Snapshot(flavor);
-            string? block = WowContextRenderer.Render(snap, WowCharacterState.Alts(flavor), WowContextTriggers.WowSections.None, now, WowGames.GameName(flavor));
+            string? block = WowContextRenderer.Render(snap!, WowCharacterState.Alts(flavor), WowContextTriggers.WowSections.None, now, WowGames.GameName(flavor));
             if (game != null || block == null) continue;
             game = WowGames.GameName(flavor);
             context.Add(block);
@@ -238,10 +244,10 @@ public static partial class Program
                 .Where(s => wanted.HasFlag(Enum.Parse<WowContextTriggers.WowSections>(s.Key, ignoreCase: true)))
                 .ToDictionary(s => s.Key, s => s.Value);
         }
-        RunningSoftware.RefreshAndCheckChanged();
-        if (RunningSoftware.AllCurrentMatches.Count > 0)
-            context.Add("Software running now: " + string.Join(", ", RunningSoftware.AllCurrentMatches) + ".");
-        return new LiveGame(game, context.Count > 0 ? string.Join("\n\n", context) : null, live, wow, live != null ? dota : null);
+        if (RunningSoftware() is { Count: > 0 } running)
+            context.Add("Software running now: " + string.Join(", ", running) + ".");
+        return new LiveGame(game, context.Count > 0 ? string.Join("\n\n", context) : null,
+            dotaLive ? Dota2Context(now) : null, wow, dotaLive ? dota : null);
     }
 
     /// <summary>The player's memory sent as the context note: the general profile and the game's own.</summary>
@@ -305,6 +311,8 @@ public static partial class Program
             {
                 if (_appSessionUser != null) await AnalyticsClient.EndAppSessionAsync(_appSessionId, "signed_out");
                 _appSessionUser = user;
+                ChatWindow.Clear(); // another player's chat is not sent with this one's
+                _chatSessionId = null;
                 if (user != null)
                 {
                     _appSessionId = Guid.NewGuid();
@@ -323,7 +331,7 @@ public static partial class Program
         }
         finally { AppSessionGate.Release(); }
 
-        if (!_dota2Reported && (Dota2MatchState.Snapshot() != null || Process.GetProcessesByName("dota2").Length > 0))
+        if (!_dota2Reported && (LastGsiPostUtc != null || Process.GetProcessesByName("dota2").Length > 0))
         {
             var report = await Dota2DetectionFlagClient.ReportDetectedAsync(AppIdentity.Lanvodex);
             _dota2Reported = report.Success;
