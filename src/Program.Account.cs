@@ -35,11 +35,11 @@ public static partial class Program
             Say(await SupabaseAuthClient.RequestPasswordResetAsync(rest) ? "reset e-mail sent" : "reset failed"));
         Add("confirmed", "confirmed <email>: whether the address is confirmed", async rest =>
             Say(await SupabaseAuthClient.IsEmailConfirmedAsync(rest) ? "confirmed" : "not confirmed"));
-        Add("signout", "signout: signs out", _ =>
+        Add("signout", "signout: signs out", async _ =>
         {
+            await EndAppSessionAsync("signed_out");
             AuthStore.Set(null);
             Say("signed out");
-            return Task.CompletedTask;
         });
         Add("delete-account", "delete-account: deletes the signed-in account", async _ =>
         {
@@ -70,6 +70,7 @@ public static partial class Program
         AuthStore.Set(session);
         Say("signed in as " + session.Email);
         await CheckConsentAsync();
+        await WatchAppAsync();
     }
 
     private static async Task CheckConsentAsync()

@@ -17,7 +17,6 @@ public static partial class Program
     private const string SteamSyncTip = "Tip: sync your Steam match history so draft advice counts the games you played before.";
 
     private static string _depth = "normal";
-    private static string? _chatLanguage; // the reply language sent with ask; null lets the server choose
     private static string? _chatSessionId, _acceptedOfferId;
     private static ResearchOffer? _openOffer;
     private static Guid _appSessionId;
@@ -50,13 +49,7 @@ public static partial class Program
         OnStop(async () =>
         {
             _chatWatch?.Cancel();
-            await AppSessionGate.WaitAsync();
-            try
-            {
-                if (_appSessionUser != null) await AnalyticsClient.EndAppSessionAsync(_appSessionId, "quit");
-                _appSessionUser = null;
-            }
-            finally { AppSessionGate.Release(); }
+            await EndAppSessionAsync("quit");
         });
 
         Add("ask", "ask <text>: asks the assistant, with the live game and your memory", async rest =>
@@ -69,18 +62,21 @@ public static partial class Program
             _openOffer = null;
             _acceptedOfferId = null;
             var shown = new StringBuilder();
+            // Late frames may arrive while the reply is still printing: they print after it.
+            var printed = new TaskCompletionSource();
+            void Late(string line) => printed.Task.ContinueWith(_ => Say(line));
             var clock = Stopwatch.StartNew();
             var reply = await ChatClient.AskAsync(AppIdentity.Lanvodex, ChatWindow.TakeLast(ChatWindowSize).ToList(), rest,
                 null, null, live.Context,
                 contextNote: MemoryNote(live.Game),
                 onPartialText: Streamer(shown),
                 chatGameName: live.Game,
-                replyLanguage: _chatLanguage,
+                replyLanguage: ReplyLanguage,
                 liveGameContext: live.Live,
                 currentMatchId: live.Dota?.MatchId,
                 ownRole: live.Dota?.MyRole,
                 ownRoleSource: live.Dota?.MyRoleSource,
-                onSignals: signals => Say("signals: " + signals.Signals.GetRawText()),
+                onSignals: signals => Late("signals: " + signals.Signals.GetRawText()),
                 wowSections: live.Wow,
                 researchOffers: true,
                 rememberedLine: true,
@@ -90,12 +86,14 @@ public static partial class Program
                 {
                     if (o == null) return;
                     _openOffer = o;
-                    Say($"research offer ({o.Kind}{(o.Capped ? ", capped" : "")}): {o.Topic} (answer yes in your next ask to accept)");
+                    Late($"research offer ({o.Kind}{(o.Capped ? ", capped" : "")}): {o.Topic} (answer yes in your next ask to accept)");
                 },
                 depth: _depth);
             EndStream(shown, reply.Text);
+            printed.SetResult();
             if (reply.SessionLimitReached) Say("You have reached this session's limit; try again later.");
             if (reply.IsError || reply.SessionLimitReached || reply.LimitKind != null) return;
+            await SpeakReplyAsync(reply.Text);
 
             _chatSessionId = reply.SessionId ?? _chatSessionId;
             ChatWindow.Add(new ChatMessage { Role = "user", Text = rest, MatchId = live.Dota?.MatchId });
@@ -337,6 +335,18 @@ public static partial class Program
             _dota2Reported = report.Success;
             if (report.ShowSteamSyncTip) Say(SteamSyncTip);
         }
+    }
+
+    /// <summary>Ends the app session while its token still serves (at quit, before signing out).</summary>
+    private static async Task EndAppSessionAsync(string reason)
+    {
+        await AppSessionGate.WaitAsync();
+        try
+        {
+            if (_appSessionUser != null) await AnalyticsClient.EndAppSessionAsync(_appSessionId, reason);
+            _appSessionUser = null;
+        }
+        finally { AppSessionGate.Release(); }
     }
 
     private static async Task WatchAppLoopAsync(CancellationToken stop)

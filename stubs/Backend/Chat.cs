@@ -48,6 +48,8 @@ public static partial class BackendApp
         };
     }
 
+    private static string Cut(string line) => line.Length > 160 ? line[..157] + "..." : line;
+
     private static int Tokens(IEnumerable<string?> texts) => texts.Sum(t => t is null ? 0 : Regex.Count(t, @"\w+|[^\w\s]"));
 
     private static int? Int(JsonObject body, string key) =>
@@ -107,7 +109,7 @@ public static partial class BackendApp
         if (note is not null)
         {
             var lines = note.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            reply.Append($"\nYour memory note ({lines.Length} lines) ends with: {lines[^1]}");
+            reply.Append($"\nYour memory note ({lines.Length} lines) ends with: {Cut(lines[^1])}");
         }
         foreach (var (name, block) in new[] { ("live game", Str(body, "liveGameContext")), ("game", Str(body, "gameContext")) }.Concat(wow))
             if (block is not null) reply.Append($"\nContext received, {name}: {FirstLine(block)}");
@@ -231,7 +233,7 @@ public static partial class BackendApp
         var kept = new List<string>();
         foreach (var line in text.Split('\n').Select(l => Regex.Replace(l, @"^\[[^\]]*\]\s*", "").Trim()).Where(l => l.Length > 0).Distinct().Reverse())
         {
-            string cut = line.Length > 160 ? line[..157] + "..." : line;
+            string cut = Cut(line);
             if (kept.Sum(k => k.Length + 1) + cut.Length > budget) break;
             kept.Insert(0, cut);
         }
@@ -317,11 +319,12 @@ public static partial class BackendApp
         });
 
         app.MapPost("/functions/v1/mark-dota2-detected", (HttpContext context) => SteamTip(context, true));
-        app.MapPost("/functions/v1/report-dota2-installed", async (HttpContext context) =>
+        app.MapPost("/functions/v1/report-dota2-installed", async Task<IResult> (HttpContext context) =>
             SteamTip(context, (await BodyAsync(context.Request))["installed"]?.GetValue<bool>() == true));
 
-        app.MapPost("/rest/v1/app_sessions", (HttpContext context) =>
-            RowAsync(context, "app_sessions", (row, _) => AppSessions[Str(row, "id") ?? ""] = row));
+        // The explicit result type keeps these from binding as a RequestDelegate, which drops the result.
+        app.MapPost("/rest/v1/app_sessions", async Task<IResult> (HttpContext context) =>
+            await RowAsync(context, "app_sessions", (row, _) => AppSessions[Str(row, "id") ?? ""] = row));
         app.MapMethods("/rest/v1/app_sessions", ["PATCH"], (HttpContext context, string id) =>
             RowAsync(context, "app_sessions", (change, userId) =>
             {
@@ -329,7 +332,7 @@ public static partial class BackendApp
                 if (!AppSessions.TryGetValue(id.StartsWith("eq.") ? id[3..] : "", out var row) || Str(row, "user_id") != userId) return;
                 foreach (var field in change.ToList()) row[field.Key] = field.Value?.DeepClone();
             }));
-        app.MapPost("/rest/v1/analytics_events", (HttpContext context) =>
-            RowAsync(context, "analytics_events", (row, _) => AnalyticsEvents.Enqueue(row)));
+        app.MapPost("/rest/v1/analytics_events", async Task<IResult> (HttpContext context) =>
+            await RowAsync(context, "analytics_events", (row, _) => AnalyticsEvents.Enqueue(row)));
     }
 }
