@@ -593,9 +593,11 @@ public static class ProfileStore
         }
 
         string tags = characteristicsTag.Length > 0 ? characteristicsTag + " " : "";
+        // Invariant, so the time reads HH:mm (as RawTailTokenPattern expects) whatever the culture's separator.
+        string stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         string rawLine = string.IsNullOrEmpty(assistantGist)
-            ? $"[{DateTime.Now:yyyy-MM-dd HH:mm}] {tags}{CollapseWhitespace(userMessage)}"
-            : $"[{DateTime.Now:yyyy-MM-dd HH:mm}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {CollapseWhitespace(assistantGist)}";
+            ? $"[{stamp}] {tags}{CollapseWhitespace(userMessage)}"
+            : $"[{stamp}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {CollapseWhitespace(assistantGist)}";
 
         EnsureCacheScope();
         // The per-game path needs both names; a process name without a friendly name goes to the

@@ -74,9 +74,10 @@ public static partial class BackendApp
         }
         await Line(new JsonObject { ["type"] = "status", ["phase"] = "thinking" });
         var words = reply.Split(' ');
-        for (int i = 0; i < words.Length; i += 4)
+        int step = Math.Max(4, words.Length / 20); // about twenty deltas at most
+        for (int i = 0; i < words.Length; i += step)
         {
-            await Line(new JsonObject { ["type"] = "delta", ["text"] = string.Join(' ', words.Skip(i).Take(4)) + (i + 4 < words.Length ? " " : "") });
+            await Line(new JsonObject { ["type"] = "delta", ["text"] = string.Join(' ', words.Skip(i).Take(step)) + (i + step < words.Length ? " " : "") });
             await Task.Delay(15);
         }
         int outputTokens = Tokens([reply]);

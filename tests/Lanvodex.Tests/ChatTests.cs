@@ -114,13 +114,16 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task AProfileOverTheThresholdIsCondensed()
+    public async Task AProfileOverTheThresholdIsCondensedWithoutItsTokensInAnyCulture()
     {
         await Shell.SignUpAsync();
         DraftGoingOn();
         string question = string.Join(" ", Enumerable.Range(0, 1000).Select(i => $"w{i}"));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("fi-FI"); // writes times as 13.05
 
-        await Shell.RunAsync($"ask {question}", "ask short one");
+        try { await Shell.RunAsync($"ask {question}", "ask short one"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         var memory = File.ReadAllText(MemoryFile("dota2"));
         Assert.InRange(memory.Length, 100, ProfileStore.CompactionThresholdChars);
