@@ -262,11 +262,18 @@ public static partial class Program
         using var data = new MemoryStream();
         pcm.CopyTo(data);
         if (data.Length == 0) return;
-        using var file = new BinaryWriter(File.Create(path));
-        int rate = CartesiaProtocol.SampleRate, length = (int)data.Length;
-        file.Write("RIFF"u8); file.Write(36 + length); file.Write("WAVEfmt "u8); file.Write(16);
+        File.WriteAllBytes(path, Wav(data.ToArray(), CartesiaProtocol.SampleRate));
+    }
+
+    /// <summary>Mono s16le PCM at the rate as the bytes of a WAV file.</summary>
+    private static byte[] Wav(byte[] pcm, int rate)
+    {
+        using var wav = new MemoryStream();
+        using var file = new BinaryWriter(wav);
+        file.Write("RIFF"u8); file.Write(36 + pcm.Length); file.Write("WAVEfmt "u8); file.Write(16);
         file.Write((short)1); file.Write((short)1); file.Write(rate); file.Write(rate * 2); file.Write((short)2); file.Write((short)16);
-        file.Write("data"u8); file.Write(length);
-        data.WriteTo(file.BaseStream);
+        file.Write("data"u8); file.Write(pcm.Length); file.Write(pcm);
+        file.Flush();
+        return wav.ToArray();
     }
 }

@@ -17,7 +17,7 @@ namespace Lanvodex
             // optional greeting word (+punctuation) before; "man" is
             // REQUIRED, so bare "Wing" / "Wing!" / greeting "Hey Wing!"
             // never trigger.
-            @"\b(?:(?:hey|hi|hay|high|a|ok|okay)\W{0,3})?w[iy]n[gk]?\W?m[ae]n\b[\s,.!?:;-]*",
+            @"\b(?:(?:hey|hi|hay|high|a|ok|okay)\W{0,3})?w[iy]n[gk]?\W{0,2}m[ae]n\b[\s,.!?:;-]*",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// True when the transcript's leading wake phrase was heard, with the
@@ -63,7 +63,7 @@ namespace Lanvodex
         }
 
         static readonly Regex Leading = new Regex(
-            @"^\s*(?:(?:hey|hi|hay|a)[\s,.!?-]*)?wing[\s-]?m[ae]n[\s,.!?:;-]*",
+            @"^\s*(?:(?:hey|hi|hay|a)[\s,.!?-]*)?wing[\s,-]{0,2}m[ae]n[\s,.!?:;-]*",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// Removes a leading wake phrase (with optional greeting) and
