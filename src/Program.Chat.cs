@@ -55,65 +55,7 @@ public static partial class Program
         Add("ask", "ask <text>: asks the assistant, with the live game and your memory", async rest =>
         {
             if (rest.Length == 0) { Say("usage: ask <text>"); return; }
-            await WatchAppAsync();
-            var live = ReadLiveGame(rest);
-            var offer = _openOffer;
-            string? accepted = _acceptedOfferId;
-            _openOffer = null;
-            _acceptedOfferId = null;
-            var shown = new StringBuilder();
-            // Late frames may arrive while the reply is still printing: they print after it.
-            var printed = new TaskCompletionSource();
-            void Late(string line) => printed.Task.ContinueWith(_ => Say(line));
-            var clock = Stopwatch.StartNew();
-            var reply = await ChatClient.AskAsync(AppIdentity.Lanvodex, ChatWindow.TakeLast(ChatWindowSize).ToList(), rest,
-                null, null, live.Context,
-                contextNote: MemoryNote(live.Game),
-                onPartialText: Streamer(shown),
-                chatGameName: live.Game,
-                replyLanguage: ReplyLanguage,
-                liveGameContext: live.Live,
-                currentMatchId: live.Dota?.MatchId,
-                ownRole: live.Dota?.MyRole,
-                ownRoleSource: live.Dota?.MyRoleSource,
-                onSignals: signals => Late("signals: " + signals.Signals.GetRawText()),
-                wowSections: live.Wow,
-                researchOffers: true,
-                rememberedLine: true,
-                pendingResearchOfferId: offer?.OfferId,
-                researchOfferId: accepted,
-                onResearchOffer: o =>
-                {
-                    if (o == null) return;
-                    _openOffer = o;
-                    Late($"research offer ({o.Kind}{(o.Capped ? ", capped" : "")}): {o.Topic} (answer yes in your next ask to accept)");
-                },
-                depth: _depth);
-            EndStream(shown, reply.Text);
-            printed.SetResult();
-            if (reply.SessionLimitReached) Say("You have reached this session's limit; try again later.");
-            if (reply.IsError || reply.SessionLimitReached || reply.LimitKind != null) return;
-            await SpeakReplyAsync(reply.Text);
-
-            _chatSessionId = reply.SessionId ?? _chatSessionId;
-            ChatWindow.Add(new ChatMessage { Role = "user", Text = rest, MatchId = live.Dota?.MatchId });
-            ChatWindow.Add(new ChatMessage { Role = "assistant", Text = reply.Text, MatchId = live.Dota?.MatchId });
-            if (reply.MatchFacts is { } facts)
-            {
-                if (facts.MatchId.Length > 0) Dota2MatchState.RecordMatchFacts(facts.MatchId, facts.StatedRole, facts.Radiant, facts.Dire);
-                if (facts.NextMatchRole != null) Dota2MatchState.RecordRoleForNextMatch(facts.NextMatchRole);
-            }
-            if (reply.Remembered is { } r) Say($"remembered: {r.Line} ({r.FactCount} facts from {r.Site}; links lists them)");
-            if (reply.OfferReply == "accept" && reply.OfferId != null)
-            {
-                _acceptedOfferId = reply.OfferId;
-                Say("research accepted: it goes with your next ask");
-            }
-
-            ProfileStore.RecordExchange(live.Game ?? "", live.Game ?? "", rest, ReplyGist.Truncate(reply.Text, GistChars), _chatSessionId);
-            await CompactMemoryAsync(live.Game);
-            await AnalyticsClient.TrackAsync("chat_turn", _appSessionId, reply.SessionId, reply.UsageEventId, "ask", live.Game,
-                (int)clock.ElapsedMilliseconds, new { depth = _depth, inputTokens = reply.InputTokens, outputTokens = reply.OutputTokens });
+            await AskTurnAsync(rest);
         });
 
         Add("depth", "depth [normal|deep|thorough]: how deep each ask goes", rest =>
@@ -217,6 +159,70 @@ public static partial class Program
             }
             else Say("usage: links | links forget <id> | links refresh <id>");
         });
+    }
+
+    /// <summary>One turn of <c>ask</c> (also a voice turn's question): asks with the live game and the memory, prints and speaks the reply.</summary>
+    private static async Task AskTurnAsync(string rest)
+    {
+        await WatchAppAsync();
+        var live = ReadLiveGame(rest);
+        var offer = _openOffer;
+        string? accepted = _acceptedOfferId;
+        _openOffer = null;
+        _acceptedOfferId = null;
+        var shown = new StringBuilder();
+        // Late frames may arrive while the reply is still printing: they print after it.
+        var printed = new TaskCompletionSource();
+        void Late(string line) => printed.Task.ContinueWith(_ => Say(line));
+        var clock = Stopwatch.StartNew();
+        var reply = await ChatClient.AskAsync(AppIdentity.Lanvodex, ChatWindow.TakeLast(ChatWindowSize).ToList(), rest,
+            null, null, live.Context,
+            contextNote: MemoryNote(live.Game),
+            onPartialText: Streamer(shown),
+            chatGameName: live.Game,
+            replyLanguage: ReplyLanguage,
+            liveGameContext: live.Live,
+            currentMatchId: live.Dota?.MatchId,
+            ownRole: live.Dota?.MyRole,
+            ownRoleSource: live.Dota?.MyRoleSource,
+            onSignals: signals => Late("signals: " + signals.Signals.GetRawText()),
+            wowSections: live.Wow,
+            researchOffers: true,
+            rememberedLine: true,
+            pendingResearchOfferId: offer?.OfferId,
+            researchOfferId: accepted,
+            onResearchOffer: o =>
+            {
+                if (o == null) return;
+                _openOffer = o;
+                Late($"research offer ({o.Kind}{(o.Capped ? ", capped" : "")}): {o.Topic} (answer yes in your next ask to accept)");
+            },
+            depth: _depth);
+        EndStream(shown, reply.Text);
+        printed.SetResult();
+        if (reply.SessionLimitReached) Say("You have reached this session's limit; try again later.");
+        if (reply.IsError || reply.SessionLimitReached || reply.LimitKind != null) return;
+        await SpeakReplyAsync(reply.Text);
+
+        _chatSessionId = reply.SessionId ?? _chatSessionId;
+        ChatWindow.Add(new ChatMessage { Role = "user", Text = rest, MatchId = live.Dota?.MatchId });
+        ChatWindow.Add(new ChatMessage { Role = "assistant", Text = reply.Text, MatchId = live.Dota?.MatchId });
+        if (reply.MatchFacts is { } facts)
+        {
+            if (facts.MatchId.Length > 0) Dota2MatchState.RecordMatchFacts(facts.MatchId, facts.StatedRole, facts.Radiant, facts.Dire);
+            if (facts.NextMatchRole != null) Dota2MatchState.RecordRoleForNextMatch(facts.NextMatchRole);
+        }
+        if (reply.Remembered is { } r) Say($"remembered: {r.Line} ({r.FactCount} facts from {r.Site}; links lists them)");
+        if (reply.OfferReply == "accept" && reply.OfferId != null)
+        {
+            _acceptedOfferId = reply.OfferId;
+            Say("research accepted: it goes with your next ask");
+        }
+
+        ProfileStore.RecordExchange(live.Game ?? "", live.Game ?? "", rest, ReplyGist.Truncate(reply.Text, GistChars), _chatSessionId);
+        await CompactMemoryAsync(live.Game);
+        await AnalyticsClient.TrackAsync("chat_turn", _appSessionId, reply.SessionId, reply.UsageEventId, "ask", live.Game,
+            (int)clock.ElapsedMilliseconds, new { depth = _depth, inputTokens = reply.InputTokens, outputTokens = reply.OutputTokens });
     }
 
     /// <summary>The live game for a turn: Dota 2 while its feed is current (the blocks <c>dota2</c>

@@ -234,7 +234,4 @@ public static partial class Program
         };
         Say("wake word on: say hey wingman and your question");
     }
-
-    // TEMPORARY until issue 4 lands
-    private static Task AskTurnAsync(string text) => Commands.TryGetValue("ask", out var ask) ? ask.Run(text) : Task.CompletedTask;
 }

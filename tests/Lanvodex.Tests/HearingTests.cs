@@ -33,6 +33,7 @@ public class HearingTests
         Assert.Contains("voice turn: Thinking", output);
         Assert.Contains("heard: hey wingman what is the best", output);
         Assert.Contains("asking: What is the best", output);
+        Assert.Contains("You asked: \"What is the best", output); // the chat stand-in's reply
         Assert.EndsWith("voice turn: Idle", output.TrimEnd());
     }
 
