@@ -212,14 +212,6 @@ public static partial class Program
             Say(Social.Voice.MicMuted ? "mic muted" : "mic on");
             return Task.CompletedTask;
         });
-        Add("party-ptt", "party-ptt on|off: push-to-talk (on) or open mic (off) in the party call", rest =>
-        {
-            if (!Social.VoiceAvailable) { Say("voice is unavailable on this backend"); return Task.CompletedTask; }
-            Social.Voice.Mode = rest == "on" ? VoiceMode.PushToTalk : VoiceMode.OpenMic;
-            Say($"party voice: {Social.Voice.Mode}");
-            return Task.CompletedTask;
-        });
-
         Add("local", "local <scenario> [args]: plays what others do on the local backend (local help lists the scenarios)", rest =>
         {
             var words = Words(rest);
@@ -529,4 +521,12 @@ public static partial class Program
         PartyMessageKind.Image => $"{m.AuthorName} sends a picture ({m.Attachment?.Mime}, {m.Attachment?.Width}x{m.Attachment?.Height}) {m.Text}",
         _ => $"{m.AuthorName}: {m.Text}",
     };
+
+    /// <summary><c>ptt on|off</c>: push-to-talk (on) or open mic (off) in the party call.</summary>
+    private static void PartyPushToTalk(string rest)
+    {
+        if (!Social.VoiceAvailable) { Say("voice is unavailable on this backend"); return; }
+        Social.Voice.Mode = rest == "on" ? VoiceMode.PushToTalk : VoiceMode.OpenMic;
+        Say($"party voice: {Social.Voice.Mode}");
+    }
 }
