@@ -597,7 +597,7 @@ public static class ProfileStore
         string stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         string rawLine = string.IsNullOrEmpty(assistantGist)
             ? $"[{stamp}] {tags}{CollapseWhitespace(userMessage)}"
-            : $"[{stamp}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {CollapseWhitespace(assistantGist)}";
+            : $"[{stamp}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {assistantGist}";
 
         EnsureCacheScope();
         // The per-game path needs both names; a process name without a friendly name goes to the

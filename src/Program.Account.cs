@@ -37,6 +37,7 @@ public static partial class Program
             Say(await SupabaseAuthClient.IsEmailConfirmedAsync(rest) ? "confirmed" : "not confirmed"));
         Add("signout", "signout: signs out", async _ =>
         {
+            await StopLiveSocialAsync();
             await EndAppSessionAsync("signed_out");
             AuthStore.Set(null);
             Say("signed out");
@@ -44,6 +45,8 @@ public static partial class Program
         Add("delete-account", "delete-account: deletes the signed-in account", async _ =>
         {
             if (AuthStore.Current is null) { Say("not signed in"); return; }
+            await StopLiveSocialAsync();
+            await EndAppSessionAsync("account_deleted");
             if (!await DeleteAccountClient.DeleteAsync()) { Say("the account was not deleted"); return; }
             AuthStore.Set(null);
             Say("account deleted");

@@ -219,7 +219,7 @@ public static partial class Program
             Say("research accepted: it goes with your next ask");
         }
 
-        ProfileStore.RecordExchange(live.Game ?? "", live.Game ?? "", rest, ReplyGist.Truncate(reply.Text, GistChars), _chatSessionId);
+        ProfileStore.RecordExchange(live.Game ?? "", live.Game ?? "", rest, ReplyGist.Truncate(string.Join(' ', Words(reply.Text.ReplaceLineEndings(" "))), GistChars), _chatSessionId);
         await CompactMemoryAsync(live.Game);
         await AnalyticsClient.TrackAsync("chat_turn", _appSessionId, reply.SessionId, reply.UsageEventId, "ask", live.Game,
             (int)clock.ElapsedMilliseconds, new { depth = _depth, inputTokens = reply.InputTokens, outputTokens = reply.OutputTokens });

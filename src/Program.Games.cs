@@ -146,9 +146,9 @@ public static partial class Program
             {
                 if (context.Request.HttpMethod == "POST")
                 {
-                    Interlocked.Exchange(ref _lastGsiPostTicks, DateTime.UtcNow.Ticks);
                     using var body = await JsonDocument.ParseAsync(context.Request.InputStream);
                     Dota2MatchState.Update(body.RootElement);
+                    Interlocked.Exchange(ref _lastGsiPostTicks, DateTime.UtcNow.Ticks);
                 }
             }
             catch (Exception ex)

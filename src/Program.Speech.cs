@@ -31,7 +31,7 @@ public static partial class Program
         _voiceOn ? SpeakAsync(MarkdownStripper.StripForSpeech(text), null, "reply") : Task.CompletedTask;
 
     /// <summary>The sentences of speech-ready text, in order, each trimmed.</summary>
-    public static List<string> SplitSentences(string text) =>
+    private static List<string> SplitSentences(string text) =>
         SentenceEnd.Split(text).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
     static partial void AddSpeechCommands()

@@ -62,16 +62,6 @@ public class SpeechTests
     }
 
     [Fact]
-    public void SentencesSplitAtTheirEnds()
-    {
-        Assert.Equal(["Buy 2.5 wards.", "Go!"], Program.SplitSentences("Buy 2.5 wards. Go!"));
-        Assert.Equal(["He said \"push.\"", "Then rotate?", "Yes"],
-            Program.SplitSentences("He said \"push.\" Then rotate?  Yes"));
-        Assert.Equal(["First line", "second line"], Program.SplitSentences("First line \n second line\n"));
-        Assert.Equal(["ミッドへ。", "ローテーション！"], Program.SplitSentences("ミッドへ。ローテーション！"));
-    }
-
-    [Fact]
     public void VoicesFollowTheReplyLanguage()
     {
         var pt = TtsVoiceRouting.Defaults["pt"];

@@ -390,7 +390,7 @@ public sealed partial class FakePartyBackend
         // is offline.
         p.Online = presence is FakePresence.Online or FakePresence.InDota2 or FakePresence.InWoW or FakePresence.AwayChosen or FakePresence.Away12Min;
         p.Away = presence is FakePresence.AwayChosen or FakePresence.Away12Min;
-        // AwayJustNow leaves AwaySince null, while Away12Min backdates it by 12 minutes.
+        // AwayChosen leaves AwaySince null, while Away12Min backdates it by 12 minutes.
         p.AwaySince = presence switch
         {
             FakePresence.Away12Min => DateTimeOffset.UtcNow.AddMinutes(-12),
