@@ -238,9 +238,10 @@ public static partial class Program
         Dictionary<string, string>? wow = null;
         foreach (var flavor in WowGames.All)
         {
+            if (game != null) break;
             var snap = WowCharacterState.Snapshot(flavor);
             string? block = WowContextRenderer.Render(snap!, WowCharacterState.Alts(flavor), WowContextTriggers.WowSections.None, now, WowGames.GameName(flavor));
-            if (game != null || block == null) continue;
+            if (block == null) continue;
             game = WowGames.GameName(flavor);
             context.Add(block);
             var wanted = WowContextTriggers.DetectSections(text, ChatWindow.Where(m => m.Role == "user").TakeLast(2).Select(m => m.Text));

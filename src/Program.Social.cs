@@ -187,7 +187,7 @@ public static partial class Program
             Done("share", await Social.Chat.ShareReplyAsync(Social.Presence.Mine.Game ?? "", rest), null));
         Add("image", "image <file>: sends a picture to the party chat (Windows)", async rest =>
         {
-            if (!OperatingSystem.IsWindows()) { Say("image needs Windows (WPF imaging)"); return; }
+            if (NeedsWindows("image")) return;
             var upload = PartyMediaEncoder.EncodeStill(await File.ReadAllBytesAsync(rest.Trim('"')), PartyCaptureType.Screenshot);
             Done("image", await Social.Chat.SendImageAsync("", upload), null);
         });
@@ -254,8 +254,8 @@ public static partial class Program
         ["shared-reply"] = (b, _) => b.IncomingSharedReply(),
         ["image"] = (b, a) =>
         {
-            if (!OperatingSystem.IsWindows()) Say("local image needs Windows (WPF imaging)");
-            else if (a.ElementAtOrDefault(0) == "group") b.IncomingImageGroup();
+            if (NeedsWindows("local image")) return;
+            if (a.ElementAtOrDefault(0) == "group") b.IncomingImageGroup();
             else b.IncomingImage(animated: a.ElementAtOrDefault(0) == "clip");
         },
         ["invite"] = (b, a) => b.IncomingInvite(full: a.ElementAtOrDefault(0) == "full"),
