@@ -24,8 +24,10 @@ public static partial class Program
         {
             var words = Words(rest);
             if (words.Length == 0) { Say("usage: transcribe <wav file> [language]"); return; }
-            var heard = await Whisper.TranscribeAsync(await File.ReadAllBytesAsync(words[0]), words.ElementAtOrDefault(1));
-            Say(heard.SessionLimitReached ? VoiceLimitText : heard.Text);
+            // The last word is the language only when it is a reply-language code; the rest is the path.
+            string? language = words.Length > 1 ? LanguageCatalog.Options.FirstOrDefault(o => o.Code.Equals(words[^1], StringComparison.OrdinalIgnoreCase))?.Code : null;
+            var heard = await Whisper.TranscribeAsync(await File.ReadAllBytesAsync(language == null ? rest : rest[..^language.Length].TrimEnd()), language);
+            Say(heard.SessionLimitReached ? VoiceLimitText : string.IsNullOrWhiteSpace(heard.Text) ? "nothing heard" : heard.Text);
         });
         Add("talk", "talk <wav file>: a voice turn from a recording that begins with hey wingman", async rest =>
         {
@@ -161,6 +163,8 @@ public static partial class Program
             var pcm = new MemoryStream();
             watcher.HeldChanged += held =>
             {
+                // The held combo is also the party call's push-to-talk key.
+                _social?.Voice.SetPushToTalk(held);
                 if (held)
                 {
                     lock (pcm) pcm.SetLength(0);

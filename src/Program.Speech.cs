@@ -107,7 +107,10 @@ public static partial class Program
         var queue = Channel.CreateUnbounded<string>();
         foreach (var sentence in sentences) queue.Writer.TryWrite(sentence);
         queue.Writer.Complete();
-        string voice = TtsVoiceRouting.ResolveVoice(ReplyLanguage, null, TtsVoiceRouting.DefaultGender);
+        // Deepgram has a fixed voice per reply language, or hands the language to the OpenAI fallback.
+        var locked = LanguageCatalog.ResolveLockedVoice(ReplyLanguage);
+        if (route == "deepgram" && locked.UseOpenAiFallback) route = "openai";
+        string voice = route == "deepgram" ? locked.Voice! : TtsVoiceRouting.ResolveVoice(ReplyLanguage, null, TtsVoiceRouting.DefaultGender);
 
         SpeechQueuePlayer.Result result;
         if (route == "cartesia")

@@ -240,6 +240,8 @@ public sealed class RealtimeSpeechPlayer
         }
 
         receiveTask = Task.Run(ReceiveAsync);
+        // The send loop may be waiting for a slot that the ended receive side will never free.
+        _ = receiveTask.ContinueWith(_ => slot.Release(), TaskScheduler.Default);
         var watchdog = Task.Run(WatchdogAsync);
 
         try

@@ -7,7 +7,7 @@ public class HearingTests
     /// <summary>Speaks the text with espeak-ng into a 16 kHz mono WAV file (sox), as a microphone would record it.</summary>
     private static string Recording(string text)
     {
-        string path = Path.Combine(Path.GetTempPath(), $"lanvodex-heard-{Guid.NewGuid():N}.wav");
+        string path = Path.Combine(Path.GetTempPath(), $"lanvodex heard-{Guid.NewGuid():N}.wav");
         var start = new ProcessStartInfo("sh") { RedirectStandardError = true };
         foreach (var arg in new[] { "-c", "espeak-ng -v en-us+klatt2 -s 150 --stdout \"$1\" | sox -t wav - -r 16000 -c 1 -b 16 \"$2\"", "sh", text, path })
             start.ArgumentList.Add(arg);
@@ -42,10 +42,11 @@ public class HearingTests
     {
         await Shell.SignUpAsync();
         string output = await Shell.RunAsync($"talk {Recording("what is the best item")}", $"talk {Recording("hey wingman")}",
-            $"transcribe {Recording("hello")} fr");
+            $"transcribe {Recording("hello")} fr", $"transcribe {Recording(".")}");
         Assert.Contains("no leading hey wingman: nothing asked", output);
         Assert.Contains("only the wake phrase: nothing asked", output);
         Assert.Contains("[Transcription API error 400: {\"error\":\"No recognizer for language fr.\"}]", output);
+        Assert.EndsWith("nothing heard", output.TrimEnd());
 
         AuthStore.Set(null);
         output = await Shell.RunAsync($"talk {Recording("hey wingman what is the best item")}");

@@ -52,13 +52,15 @@ public class SpeechTests
     public async Task TheReplyLanguageChoosesTheVoice()
     {
         await Shell.SignUpAsync();
-        string output = await Shell.RunAsync("language xx", "language fr", "speak --via elevenlabs Bonjour.",
-            "language en-US", "speak --via elevenlabs Bonjour.");
+        string output = await Shell.RunAsync("language xx", "language fr", "speak --via elevenlabs Bonjour.", "speak --via deepgram Bonjour.",
+            "language en-US", "speak --via elevenlabs Bonjour.", "speak --via deepgram Bonjour.", "language pl", "speak --via deepgram Dzień dobry.", "language en-US");
 
         Assert.Contains("unknown language: xx", output);
         Assert.Contains("reply language: French (fr)", output);
         var wavs = Regex.Matches(output, @"audio written to (\S+)").Select(m => Pcm(m.Groups[1].Value)).ToList();
-        Assert.False(wavs[0].SequenceEqual(wavs[1]));
+        Assert.False(wavs[0].SequenceEqual(wavs[2]));
+        Assert.False(wavs[1].SequenceEqual(wavs[3]), "deepgram speaks with the reply language's voice");
+        Assert.Contains("spoke 1 sentence(s) over openai", output); // no Deepgram voice for Polish
     }
 
     [Fact]
@@ -98,12 +100,13 @@ public class SpeechTests
 
     private static async Task<TtsFailureKind> Realtime(string reply) =>
         (await new RealtimeSpeechPlayer(new RealtimeSpeechPlayer.Params(), _ => Task.FromResult(new RealtimeSession(new Scripted(reply), "m", DateTime.UtcNow)), (_, _) => { }, Drain)
-            .RunAsync(Queue(), null!, null!, default)).FailureKind;
+            .RunAsync(Queue("How are you?"), null!, null!, default).WaitAsync(TimeSpan.FromSeconds(20))).FailureKind;
 
-    private static ChannelReader<string> Queue()
+    private static ChannelReader<string> Queue(params string[] more)
     {
         var queue = Channel.CreateUnbounded<string>();
         queue.Writer.TryWrite("Hello.");
+        foreach (var sentence in more) queue.Writer.TryWrite(sentence);
         queue.Writer.Complete();
         return queue.Reader;
     }
@@ -116,7 +119,7 @@ public class SpeechTests
         public Task SendAsync(string json, CancellationToken ct) => Task.CompletedTask;
         public async IAsyncEnumerable<string> ReceiveAsync([EnumeratorCancellation] CancellationToken ct)
         {
-            await Task.Yield();
+            await Task.Delay(100, ct);
             yield return reply;
         }
         public void Abort() { }
