@@ -7,9 +7,9 @@ public static class OAuthCallbackPage
 {
     public static string Build(bool success)
     {
-        string title = success ? "Signed in" : "Sign-in failed";
+        string title = success ? "Sign-in received" : "Sign-in failed";
         string text = success
-            ? "You are signed in. You can close this tab and return to the app."
+            ? "The app received your sign-in. Close this tab and return to the app, which tells whether it succeeded."
             : "The sign-in did not complete. Close this tab and try again from the app.";
         return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(title)
             + "</title></head><body><h1>" + WebUtility.HtmlEncode(title) + "</h1><p>"

@@ -318,6 +318,7 @@ public static partial class Program
                 _appSessionUser = user;
                 ChatWindow.Clear(); // another player's chat is not sent with this one's
                 _chatSessionId = null;
+                _dota2Reported = false; // the Dota 2 flag is per account
                 if (user != null)
                 {
                     _appSessionId = Guid.NewGuid();

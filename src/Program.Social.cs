@@ -130,6 +130,8 @@ public static partial class Program
         Add("offline", "offline on|off: appear offline, or back", async rest =>
         {
             await Social.Presence.SetOfflineAsync(rest == "on");
+            // Back on the live backend, friends see me online now rather than at the next heartbeat.
+            if (rest != "on" && _liveSocial != null) await BeatAsync(Social.Presence);
             Say(Social.Presence.IsOffline ? "you appear offline" : $"you: {PresenceText(Social.Presence.Mine)}");
         });
 
@@ -182,9 +184,17 @@ public static partial class Program
         });
 
         // Party chat.
-        Add("say", "say <text>: writes to the party chat", async rest => Done("say", await Social.Chat.SendAsync(rest), null));
+        // Writing to the party engages with it, so the call is not paused as idle meanwhile.
+        Add("say", "say <text>: writes to the party chat", async rest =>
+        {
+            lock (VoiceGateLock) _voiceGate.Activity(DateTime.UtcNow);
+            Done("say", await Social.Chat.SendAsync(rest), null);
+        });
         Add("share", "share <reply text>: shares a Wingman reply with the party", async rest =>
-            Done("share", await Social.Chat.ShareReplyAsync(Social.Presence.Mine.Game ?? "", rest), null));
+        {
+            lock (VoiceGateLock) _voiceGate.Activity(DateTime.UtcNow);
+            Done("share", await Social.Chat.ShareReplyAsync(Social.Presence.Mine.Game ?? "", rest), null);
+        });
         Add("image", "image <file>: sends a picture to the party chat (Windows)", async rest =>
         {
             if (NeedsWindows("image")) return;
@@ -500,7 +510,7 @@ public static partial class Program
           + (party.Locked ? "; locked" : "") + (party.WingmanEnabled ? "" : "; Wingman off");
 
     private static string InviteText(PartyInvite i) =>
-        $"{i.FromDisplayName} invites you to a party of {i.MemberCount} in {i.Game} (party join {i.Code}, expires {i.ExpiresAt.ToLocalTime():t})";
+        $"{i.FromDisplayName} invites you to a party of {i.MemberCount}{(string.IsNullOrEmpty(i.Game) ? "" : $" in {i.Game}")} (party join {i.Code}, expires {i.ExpiresAt.ToLocalTime():g})";
 
     private static string MessageText(PartyMessage m) => "[party] " + m.Kind switch
     {

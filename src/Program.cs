@@ -27,6 +27,8 @@ public static partial class Program
     public static async Task RunAsync(TextReader input, TextWriter output)
     {
         _out = output;
+        // Off Windows the app-data folder is "" until it exists, which would put every file in the current folder.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         if (Commands.Count == 0)
         {
             Add("help", "help: lists the commands", _ => { ListCommands(); return Task.CompletedTask; });

@@ -72,6 +72,9 @@ public static partial class BackendApp
     private static IResult AuthError(string description) =>
         Results.Json(new { error = "invalid_grant", error_description = description }, statusCode: 400);
 
+    private static IResult InvalidEmail() =>
+        Results.Json(new { msg = "Unable to validate email address: invalid format" }, statusCode: 400);
+
     static partial void MapAuth(WebApplication app)
     {
         app.MapPost("/auth/v1/signup", async (HttpRequest request) =>
@@ -80,7 +83,7 @@ public static partial class BackendApp
             string email = Str(body, "email")?.Trim() ?? "", password = Str(body, "password") ?? "";
             var data = body["data"] as JsonObject ?? new();
             string username = Str(data, "username")?.Trim() ?? "";
-            if (!email.Contains('@')) return Results.Json(new { msg = "Unable to validate email address: invalid format" }, statusCode: 400);
+            if (!email.Contains('@')) return InvalidEmail();
             if (password.Length < 6) return Results.Json(new { msg = "Password should be at least 6 characters." }, statusCode: 422);
             if (FindByEmail(email) != null) return Results.Json(new { msg = "User already registered" }, statusCode: 422);
             if (username.Length > 0 && Users.Values.Any(u => u.Username.Equals(username, StringComparison.OrdinalIgnoreCase)))
@@ -133,7 +136,14 @@ public static partial class BackendApp
             return Results.Redirect(redirect_to + (redirect_to.Contains('?') ? "&" : "?") + "code=" + code);
         });
 
-        app.MapPost("/auth/v1/recover", () => Results.Json(new { }));
+        app.MapPost("/auth/v1/recover", async (HttpRequest request, string? redirect_to) =>
+        {
+            string email = Str(await BodyAsync(request), "email")?.Trim() ?? "";
+            if (!email.Contains('@')) return InvalidEmail();
+            // No e-mail is sent: the mail a known user would get is logged.
+            if (FindByEmail(email) is { } user) Console.WriteLine($"reset mail to {user.Email}: a link back to {redirect_to}");
+            return Results.Json(new { });
+        });
 
         app.MapPost("/functions/v1/resolve-login", async (HttpRequest request) =>
         {

@@ -67,9 +67,10 @@ public class AccountTests
         string name = NewName();
         string output = await Shell.RunAsync(
             $"signup {name}@mail.example secret-pass Ann Lee {name}", "signout",
-            $"reset {name}@mail.example", $"confirmed {name}@mail.example", "confirmed someone-else@mail.example");
+            $"reset {name}@mail.example", "reset not-an-address", $"confirmed {name}@mail.example", "confirmed someone-else@mail.example");
 
         Assert.Contains("reset e-mail sent", output);
+        Assert.Contains("reset failed", output);
         Assert.Contains("\nconfirmed", output);
         Assert.Contains("not confirmed", output);
     }
@@ -89,7 +90,7 @@ public class AccountTests
             string output = await Shell.RunAsync("google", "signout");
 
             Assert.Contains("signed in as player@gmail.example", output);
-            Assert.Contains("Signed in", File.ReadAllText(Path.Combine(bin, "page.html")));
+            Assert.Contains("Sign-in received", File.ReadAllText(Path.Combine(bin, "page.html"))); // the exchange comes after the page
         }
         finally
         {

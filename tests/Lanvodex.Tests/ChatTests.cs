@@ -178,6 +178,8 @@ public class ChatTests
             output += await Shell.RunAsync("quit");
 
             Assert.Single(output.Split('\n'), l => l.StartsWith("Tip: sync your Steam match history"));
+            string other = "dota" + Guid.NewGuid().ToString("N")[..8]; // another account in the same run is reported too
+            Assert.Contains("Tip: sync your Steam", await Shell.RunAsync($"signup {other}@mail.example secret-pass Ann Lee {other}"));
         }
         finally
         {

@@ -19,6 +19,7 @@ public class LiveSocialTests
         string bName = "b" + Guid.NewGuid().ToString("N")[..8];
         b.Type($"signup {bName}@mail.example secret-pass Bo Player {bName}", "accept-tos", "social");
         string bCode = (await b.WaitFor("your friend code is "))[^9..];
+        Assert.True(File.Exists(Path.Combine(b.Settings, "Lanvodex", "session.json")), "a new settings folder is made, not the current one");
 
         var aSession = await Shell.SignUpAsync();
         Assert.True((await ConsentGateClient.AcceptAsync(AppIdentity.Lanvodex)).Success);
@@ -35,10 +36,15 @@ public class LiveSocialTests
         await Until(() => a.Friends.Friends.Count == 1);
         var bId = a.Friends.Friends[0].UserId;
         await Until(() => a.Presence.Get(bId).Online);
+        b.Type("offline on");
+        await Until(() => !a.Presence.Get(bId).Online);
+        b.Type("offline off");
+        await Until(() => a.Presence.Get(bId).Online); // at once, not at the next heartbeat
 
+        await a.Presence.SetMineAsync(null);
         Assert.True((await a.Party.CreateAsync()).Ok);
         Assert.True((await a.Party.InviteAsync(bId)).Ok);
-        string invite = await b.WaitFor($"party invite: {aName} invites you to a party of 1 in dota2");
+        string invite = await b.WaitFor($"party invite: {aName} invites you to a party of 1 (party join");
         string code = invite[(invite.IndexOf("party join ") + 11)..invite.IndexOf(',', invite.IndexOf("party join "))];
         b.Type("party join " + code);
         await b.WaitFor("party: joined, 2 members");
@@ -109,6 +115,9 @@ public class LiveSocialTests
         private readonly StringBuilder _output = new();
         private int _read;
 
+        /// <summary>The settings folder, which does not exist until the program makes it.</summary>
+        public string Settings { get; } = Path.Combine(Path.GetTempPath(), "lanvodex-b-" + Guid.NewGuid().ToString("N"));
+
         public ProgramProcess(string backend)
         {
             var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Lanvodex.dll")}\"")
@@ -116,7 +125,7 @@ public class LiveSocialTests
                 RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
             };
             start.Environment["LANVODEX_SUPABASE_URL"] = backend;
-            start.Environment["XDG_CONFIG_HOME"] = Directory.CreateTempSubdirectory("lanvodex-b").FullName;
+            start.Environment["XDG_CONFIG_HOME"] = Settings;
             _process = Process.Start(start)!;
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
