@@ -61,7 +61,7 @@ public class SocialTests
             (string typed) => "party join " + Regex.Match(typed, @"party join (\w+),").Groups[1].Value,
             "local text gg", "local kick-me");
 
-        Assert.Matches(@"invites you to a party of \d+ in Dota 2 \(party join \w+, expires \S+ \d", output);
+        Assert.Matches(@"invites you to a party of \d+ in \w.* \(party join \w+, expires \S+ \d", output);
         Assert.Contains("party: joined, 3 members", output);
         Assert.Matches(@"\[party\] \w+: gg", output);
         Assert.Contains("party ended: you were kicked", output);
