@@ -98,6 +98,7 @@ public class SpeechTests
         return (result.FailureKind, result.FailedBeforeAudio);
     }
 
+    /// <summary>Two sentences, so the reply comes while the second waits for a slot; the run must still end.</summary>
     private static async Task<TtsFailureKind> Realtime(string reply) =>
         (await new RealtimeSpeechPlayer(new RealtimeSpeechPlayer.Params(), _ => Task.FromResult(new RealtimeSession(new Scripted(reply), "m", DateTime.UtcNow)), (_, _) => { }, Drain)
             .RunAsync(Queue("How are you?"), null!, null!, default).WaitAsync(TimeSpan.FromSeconds(20))).FailureKind;
