@@ -93,11 +93,12 @@ internal sealed class BlockingPcmStream : Stream
                 }
 
                 // Reset happens under the lock and Wait outside it. A chunk written in between
-                // sets the event again, so the wakeup is not lost.
+                // sets the event again, so the wakeup is not lost. A Dispose in between has
+                // completed the stream, so the next pass returns what was read.
                 _dataAvail.Reset();
             }
 
-            _dataAvail.Wait();
+            try { _dataAvail.Wait(); } catch (ObjectDisposedException) { }
         }
 
         return total;

@@ -207,9 +207,9 @@ namespace Lanvodex
                 await tx.DisposeAsync().ConfigureAwait(false);
 
                 // Completing the stream lets the player or sink reach end of input; the player is
-                // awaited before its gap statistic is read.
+                // awaited before its gap statistic is read. A player that failed fails the run.
                 pcm.Complete();
-                try { await playTask.ConfigureAwait(false); } catch { }
+                try { await playTask.ConfigureAwait(false); } catch (Exception ex) { errorMessage ??= ex.Message; }
                 if (_sink == null) result.SeamGapMsMax = WavPlayer.LastStreamingMaxGapMs;
                 // Assumes 24 kHz mono 16-bit audio; e.g. 48,000 bytes give 24,000 samples, which
                 // is 1,000 ms.

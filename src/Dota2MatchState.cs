@@ -306,15 +306,16 @@ public static class Dota2MatchState
         IReadOnlyList<Dota2AllyEntry> allies, IReadOnlyList<Dota2EnemyEntry> enemies,
         string myRoleSource = "draft")
     {
-        // This branch writes the pending fields without taking StateLock, unlike the other writers
-        // of these fields.
+        // This branch writes the pending fields under StateLock, as the other writers of these
+        // fields do, so the role and its source stay a pair.
         if (!IsRealMatchId(matchId))
         {
             if (myRole is not null)
-            {
-                _pendingRoleBeforeRealMatch = myRole;
-                _pendingRoleSourceBeforeRealMatch = myRoleSource;
-            }
+                lock (StateLock)
+                {
+                    _pendingRoleBeforeRealMatch = myRole;
+                    _pendingRoleSourceBeforeRealMatch = myRoleSource;
+                }
             return;
         }
         // Nothing new to record: no write and no version bump.
@@ -470,6 +471,9 @@ public static class Dota2MatchState
     private static PerMatchState CreatePerMatchState(string matchId)
     {
         var state = new PerMatchState(matchId);
+        // A match met again (after a reset or an unkeyed payload) goes on from its last written
+        // version, so its new writes are not taken for stale ones.
+        lock (PersistLock) if (matchId == _lastWrittenMatchId) state.PersistVersion = _lastWrittenVersion;
         // Restoring from disk lets a restarted app resume role, rosters, stats and the last
         // persisted hero and state, so unchanged values are not written again.
         var restored = TryLoadPersistedRoster(matchId);

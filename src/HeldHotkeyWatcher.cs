@@ -84,6 +84,8 @@ namespace Lanvodex
             {
                 _vkCodes.Add(KeyInterop.VirtualKeyFromKey(key));
             }
+            // A key that does not parse leaves nothing to match, not its modifiers alone.
+            else _vkCodes.Clear();
             // Removes the 0 placeholders; GetAsyncKeyState on 0 would never report a held key and
             // the combo could never match.
             _vkCodes.RemoveAll(vk => vk == 0);

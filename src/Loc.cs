@@ -112,6 +112,8 @@ public sealed class Loc : INotifyPropertyChanged
             if (!resp.IsSuccessStatusCode) return;
 
             string body = await resp.Content.ReadAsStringAsync();
+            // The language changed while the call was out: these rows are for the previous one.
+            if (LanguageCatalog.LangFileCode(_uiLanguageCode) != fileCode) return;
             using JsonDocument doc = JsonDocument.Parse(body);
             // Materialized once so the four Apply passes reuse the parsed rows.
             var rows = doc.RootElement.EnumerateArray().Select(r => (

@@ -68,7 +68,8 @@ namespace Lanvodex
         }
         /// <summary>
         /// One shared client for all requests, so the connection pool and the 160-second limit
-        /// apply to every call. The timeout covers the whole streamed reply, not only the headers.
+        /// apply to every call. The timeout covers the headers; a streamed reply read after them
+        /// is bounded by the caller's token or, for picks and in-game reads, the same span.
         /// </summary>
         private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler
         {
@@ -506,11 +507,13 @@ namespace Lanvodex
             dotaClientLanguage
         };
 
+        // The client timeout ends once the headers arrive; this one bounds the streamed reply too.
+        using var replyTimeout = new CancellationTokenSource(Http.Timeout);
         string requestPhase = "send";
         try
         {
-            // No cancellation token is passed here, unlike in AskAsync. The request ends only when
-            // the stream ends or the HttpClient timeout fires.
+            // No cancellation token is passed here, unlike in AskAsync. The request ends when the
+            // stream ends, the HttpClient timeout fires before the headers, or replyTimeout fires.
             using var response = await HttpUploadRetry.SendAsync(Http,
                 () =>
                 {
@@ -535,7 +538,7 @@ namespace Lanvodex
 
             if (!response.IsSuccessStatusCode)
             {
-                var err = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var err = await response.Content.ReadAsStringAsync(replyTimeout.Token).ConfigureAwait(false);
                 var msg = $"API error {(int)response.StatusCode}: {err}";
                 RequestLog.Record(new { request = logEntry, error = msg });
                 ErrorReportClient.ReportApiErrorAsync(msg, "dota2-picks-assistant");
@@ -558,7 +561,7 @@ namespace Lanvodex
             using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             using var reader = new StreamReader(stream);
             string line;
-            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+            while ((line = await reader.ReadLineAsync(replyTimeout.Token).ConfigureAwait(false)) != null)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
@@ -703,6 +706,8 @@ namespace Lanvodex
             dotaGsiTeamSlot = gsiTeamSlot
         };
 
+        // The client timeout ends once the headers arrive; this one bounds the streamed reply too.
+        using var replyTimeout = new CancellationTokenSource(Http.Timeout);
         string requestPhase = "send";
         try
         {
@@ -728,7 +733,7 @@ namespace Lanvodex
 
             if (!response.IsSuccessStatusCode)
             {
-                var err = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var err = await response.Content.ReadAsStringAsync(replyTimeout.Token).ConfigureAwait(false);
                 var msg = $"API error {(int)response.StatusCode}: {err}";
                 RequestLog.Record(new { request = logEntry, error = msg });
                 ErrorReportClient.ReportApiErrorAsync(msg, "dota2-ingame-detect");
@@ -745,7 +750,7 @@ namespace Lanvodex
             using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             using var reader = new StreamReader(stream);
             string line;
-            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+            while ((line = await reader.ReadLineAsync(replyTimeout.Token).ConfigureAwait(false)) != null)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
 

@@ -46,6 +46,8 @@ public class OpenMicStreamer
     private static extern int waveInStart(nint hWaveIn);
     [DllImport("winmm.dll", EntryPoint = "waveInStop")]
     private static extern int waveInStop(nint hWaveIn);
+    [DllImport("winmm.dll", EntryPoint = "waveInReset")]
+    private static extern int waveInReset(nint hWaveIn);
     [DllImport("winmm.dll", EntryPoint = "waveInClose")]
     private static extern int waveInClose(nint hWaveIn);
     [DllImport("winmm.dll", EntryPoint = "waveInPrepareHeader")]
@@ -149,9 +151,9 @@ public class OpenMicStreamer
                     Marshal.FreeHGlobal(headerPtr);
                     buffers.RemoveAt(i);
 
-                    // onChunk runs on the capture thread. If it throws, the catch reports the
-                    // error, and finally unprepares and frees the buffers still queued.
-                    onChunk(raw);
+                    // onChunk runs on the capture thread. If it throws, this buffer's data block is
+                    // freed here, the catch reports the error, and finally frees the buffers still queued.
+                    try { onChunk(raw); } catch { Marshal.FreeHGlobal(dataPtr); throw; }
                     // After cancellation a buffer is not handed back to the device, so its data
                     // block must be freed here. It is no longer in the list, so finally will not
                     // free it again.
@@ -164,8 +166,10 @@ public class OpenMicStreamer
                 if (!cts.IsCancellationRequested) Thread.Sleep(10);
             }
 
-            // Wait for winmm to hand back the buffers it is still holding.
+            // Wait for winmm to hand back the buffers it is still holding: stop leaves the empty
+            // ones queued, and reset returns them marked done.
             waveInStop(hWaveIn);
+            waveInReset(hWaveIn);
             int drainAttempts = 0;
             // Waits for at most 50 × 10 ms, about 500 ms, and then continues to cleanup even if
             // some buffers are still not marked done.
@@ -183,7 +187,8 @@ public class OpenMicStreamer
         finally
         {
             // Frees every buffer still owned by this loop, whether it is done or still pending, on
-            // both normal and error exits.
+            // both normal and error exits; after an error, reset first takes them back from the device.
+            if (hWaveIn != IntPtr.Zero) waveInReset(hWaveIn);
             foreach (var (headerPtr, dataPtr) in buffers)
             {
                 waveInUnprepareHeaderPtr(hWaveIn, headerPtr, headerSize);

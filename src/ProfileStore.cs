@@ -164,7 +164,9 @@ public static class ProfileStore
             }
             catch
             {
-                // Best-effort, like every memory write.
+                // Best-effort, like every memory write. No sentinel is written, so the next sign-in
+                // tries the move again.
+                return;
             }
         }
 
@@ -230,6 +232,8 @@ public static class ProfileStore
 
     public static bool HasOpportunisticGeneralContent()
     {
+        // The scope is settled first, so a previous user's counter is not read.
+        EnsureCacheScope();
         return HasOpportunisticContent(_generalRawCharsSinceCompaction, GetGeneralProfile());
     }
 
@@ -360,6 +364,7 @@ public static class ProfileStore
             return false;
         }
 
+        EnsureCacheScope();
         int raw = _perGameRawCharsSinceCompaction.GetValueOrDefault(NormalizeGameKey(processName));
         return HasOpportunisticContent(raw, GetPerGameProfile(processName));
     }
@@ -597,7 +602,7 @@ public static class ProfileStore
         string stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         string rawLine = string.IsNullOrEmpty(assistantGist)
             ? $"[{stamp}] {tags}{CollapseWhitespace(userMessage)}"
-            : $"[{stamp}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {assistantGist}";
+            : $"[{stamp}] {tags}Q: {CollapseWhitespace(userMessage)} | A: {CollapseWhitespace(assistantGist)}";
 
         EnsureCacheScope();
         // The per-game path needs both names; a process name without a friendly name goes to the

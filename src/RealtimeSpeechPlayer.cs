@@ -309,9 +309,9 @@ public sealed class RealtimeSpeechPlayer
         try { await watchdog.ConfigureAwait(false); } catch { }
 
         // Completing the stream lets the player drain and end. It must happen before the player
-        // task is awaited, or that await never returns.
+        // task is awaited, or that await never returns. A player that failed fails the run.
         pcm.Complete();
-        try { await playTask.ConfigureAwait(false); } catch { }
+        try { await playTask.ConfigureAwait(false); } catch (Exception ex) { errorMessage ??= ex.Message; }
         if (_sink == null) result.SeamGapMsMax = WavPlayer.LastStreamingMaxGapMs;
 
         // 2 bytes per mono sample at 24 kHz. Example: 48000 bytes is 24000 samples, which is 1000

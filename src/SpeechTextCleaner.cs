@@ -45,8 +45,12 @@ namespace Lanvodex
         /// that run straight into a domain from being cut.
         /// </summary>
         private static readonly Regex ConnectorUrl   = new Regex(@"\s*[:–—-]\s+(?:" + UrlCore + @")", Opts);
+        /// <summary>
+        /// The header word needs a colon or the line's end, so prose such as "Sources say..." or
+        /// "Link the towers" is kept.
+        /// </summary>
         private static readonly Regex ReferencePrefix =
-            new Regex(@"^(sources?|references?|citations?|see also|more info|read more|link)\b\s*:?", Opts);
+            new Regex(@"^(sources?|references?|citations?|see also|more info|read more|link)\b\s*(?::|$)", Opts);
 
         // A prose line that LOST its URL to the passes below ("sources: [a](https://x.com)")
         // can be left ending in a dangling "Sources:"-style header. Trailing only - a prose

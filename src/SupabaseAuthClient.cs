@@ -399,8 +399,9 @@ public static class SupabaseAuthClient
             if (!response.IsSuccessStatusCode)
             {
                 // An error status still means the server answered, so connectivity is reported as
-                // good.
-                using var doc = JsonDocument.Parse(responseText);
+                // good. A body that is not JSON (a plain-text gateway or rate-limit page) reads as
+                // an empty object.
+                using var doc = JsonDocument.Parse(responseText.TrimStart().StartsWith('{') ? responseText : "{}");
                 ConnectivityMonitor.ReportSuccess();
                 // Message precedence is error_description, then msg, then message. If none is
                 // present: "Login failed (400)" for a 400.

@@ -26,6 +26,10 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
     private readonly SpeechRecognitionEngine? _engine;
     private BlockingPcmStream? _stream;
     private bool _running;
+    // The stream the engine reads, a cancelled run's until it has ended; null when idle. Guarded
+    // by _gate.
+    private BlockingPcmStream? _recognizing;
+    private readonly object _gate = new();
 
     /// <summary>Called with a diagnostic line for every result the recognizer produces.</summary>
     public static Action<string>? Trace;
@@ -41,6 +45,7 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
     public SystemSpeechWakeWordDetector(WakeWordOptions options)
     {
         _options = options;
+        SpeechRecognitionEngine? engine = null;
         try
         {
             // An InProc recognizer — the whole point is that it's OUR process.
@@ -52,7 +57,7 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
                 return;
             }
 
-            var engine = new SpeechRecognitionEngine(installed);
+            engine = new SpeechRecognitionEngine(installed);
 
             var phrases = options.AllowBareWingman
                 ? GreetingPhrases.Concat(BarePhrases).ToArray()
@@ -88,12 +93,26 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
             engine.SpeechRecognized += OnRecognized;
             engine.SpeechRecognitionRejected += (_, e) =>
                 Trace?.Invoke($"rejected \"{e.Result?.Text}\" conf={e.Result?.Confidence:F2}");
+            // A Start that came while a cancelled run was still ending begins its run here.
+            engine.RecognizeCompleted += (_, _) =>
+            {
+                BlockingPcmStream? stream;
+                lock (_gate)
+                {
+                    stream = _recognizing = _running && _stream != _recognizing ? _stream : null;
+                    if (stream is null) return;
+                }
+                _engine!.SetInputToAudioStream(stream,
+                    new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+                _engine.RecognizeAsync(RecognizeMode.Multiple);
+            };
 
             _engine = engine;
         }
         catch (Exception ex)
         {
             UnavailableReason = "The speech recognizer couldn't start: " + ex.Message;
+            engine?.Dispose();
             _engine = null;
         }
     }
@@ -108,10 +127,17 @@ public sealed class SystemSpeechWakeWordDetector : IWakeWordDetector, IDisposabl
         // A fresh stream is needed on each Start, because a completed stream drops every later
         // chunk.
         _stream = new BlockingPcmStream();
+        _running = true;
+        // While a cancelled run is still ending the engine refuses new input; its
+        // RecognizeCompleted then begins this run.
+        lock (_gate)
+        {
+            if (_recognizing is not null) return;
+            _recognizing = _stream;
+        }
         _engine.SetInputToAudioStream(_stream,
             new SpeechAudioFormatInfo(16000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
         _engine.RecognizeAsync(RecognizeMode.Multiple);
-        _running = true;
     }
 
     /// <summary>

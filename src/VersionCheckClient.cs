@@ -142,15 +142,15 @@ namespace Lanvodex
                 LastWowAddonLuaSha256 = lua;
 
                 // Optional voice-last scene policy. Defaults preserve current
-                // (pre-column) behavior when the fields are absent.
+                // (pre-column) behavior when the fields are absent, null or of another kind.
                 bool rarEnabled = root.TryGetProperty("regionAwareRoutingEnabled", out var rarEl)
-                                  && rarEl.GetBoolean();
+                                  && rarEl.ValueKind == JsonValueKind.True;
                 int lastSceneCooldown = root.TryGetProperty("lastSceneCooldownSeconds", out var cdEl)
-                                        && cdEl.TryGetInt32(out int cdVal) ? cdVal : 8;
+                                        && cdEl.ValueKind == JsonValueKind.Number && cdEl.TryGetInt32(out int cdVal) ? cdVal : 8;
                 int lastSceneBurstMax = root.TryGetProperty("lastSceneBurstMax", out var bmEl)
-                                        && bmEl.TryGetInt32(out int bmVal) ? bmVal : 4;
+                                        && bmEl.ValueKind == JsonValueKind.Number && bmEl.TryGetInt32(out int bmVal) ? bmVal : 4;
                 int voiceCacheMaxMb = root.TryGetProperty("voiceCacheMaxMb", out var cmEl)
-                                      && cmEl.TryGetInt32(out int cmVal) ? cmVal : 200;
+                                      && cmEl.ValueKind == JsonValueKind.Number && cmEl.TryGetInt32(out int cmVal) ? cmVal : 200;
 
                 return new VersionCheckResult
                 {

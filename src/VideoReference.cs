@@ -23,7 +23,7 @@ namespace Lanvodex
             "video", "vid", "videos", "youtube", "yt", "the clip", "this clip", "that clip",
             "chapter", "chapters", "timestamp", "the guide", "this guide", "that guide",
             "the creator", "the youtuber", "the streamer",
-            "he says", "she says", "he say", "she say", "they say", "he said", "she said", "watching",
+            "he says", "she says", "he say", "she say", "they say", "he said", "she said",
             // Native-language video vocabulary, including the creator cues.
             // Keep this list deterministic and cheap: no new model, no server
             // redeploy, just common attribution phrases.

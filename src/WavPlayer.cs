@@ -201,7 +201,7 @@ public static class WavPlayer
             // Gain above unity is baked into the samples, while PackVolume caps the device volume
             // at full; together they give the 0..2x range. The gain is read once, so volume
             // changes during playback only affect the device volume part.
-            ApplyGain(data, EffectiveGain(_volume));
+            ApplyGain(data, EffectiveGain(_volume), format.wBitsPerSample);
 
             headerPtr = Marshal.AllocHGlobal(pcmLength);
             Marshal.Copy(data, 0, headerPtr, pcmLength);
@@ -323,7 +323,7 @@ public static class WavPlayer
                     // drops to RebufferBytes so resumption is quicker.
                     if (jitterBuffer.Count >= currentTarget)
                     {
-                        QueueBuffer(jitterBuffer.ToArray(), ref hWaveOut, ref pending, ref pendingBytes);
+                        QueueBuffer(jitterBuffer.ToArray(), bitsPerSample, ref hWaveOut, ref pending, ref pendingBytes);
                         jitterBuffer.Clear();
                         playingStarted = true;
                         if (rebufferStartTimestamp != 0)
@@ -338,15 +338,16 @@ public static class WavPlayer
                 }
                 else
                 {
-                    QueueBuffer(fresh, ref hWaveOut, ref pending, ref pendingBytes);
+                    QueueBuffer(fresh, bitsPerSample, ref hWaveOut, ref pending, ref pendingBytes);
                 }
 
                 // Reaping only happens after a read, so pendingBytes reflects buffers winmm
                 // finished while this thread waited on Read.
                 CollectCompleted(ref hWaveOut, ref pending, ref pendingBytes);
 
-                // A drained queue means the producer fell behind: rebuffer before resuming.
-                if (playingStarted && pendingBytes <= 0)
+                // A queue holding no more than the chunk just queued ran dry while Read waited: the
+                // producer fell behind, so rebuffer before resuming.
+                if (playingStarted && pendingBytes <= fresh.Length)
                 {
                     playingStarted = false;
                     currentTarget = RebufferBytes;
@@ -361,7 +362,7 @@ public static class WavPlayer
 
             // Anything still in the jitter buffer at end of stream plays as part of the drain below.
             if (!playingStarted && jitterBuffer.Count > 0 && !cts.IsCancellationRequested)
-                QueueBuffer(jitterBuffer.ToArray(), ref hWaveOut, ref pending, ref pendingBytes);
+                QueueBuffer(jitterBuffer.ToArray(), bitsPerSample, ref hWaveOut, ref pending, ref pendingBytes);
 
             // Drain the audio still queued for playback: poll until winmm has finished with
             // every buffer handed to it, reaping finished headers as we go.
@@ -400,13 +401,13 @@ public static class WavPlayer
 
     /// <summary>
     /// Multiplies the PCM by <paramref name="gain"/>, clamped to int16 range. Gains at or below
-    /// unity return without touching a byte; the device volume handles attenuation.
+    /// unity, and samples that are not 16-bit, return without touching a byte; the device volume
+    /// handles attenuation.
     /// </summary>
-    private static void ApplyGain(byte[] pcm, double gain)
+    private static void ApplyGain(byte[] pcm, double gain, int bitsPerSample)
     {
-        // Treats the data as 16-bit little-endian samples regardless of the format's bit depth; a
-        // trailing odd byte is left as it is.
-        if (gain <= 1.0) return;
+        // Treats the data as 16-bit little-endian samples; a trailing odd byte is left as it is.
+        if (gain <= 1.0 || bitsPerSample != 16) return;
         for (int i = 0; i + 1 < pcm.Length; i += 2)
         {
             short s = (short)(pcm[i] | (pcm[i + 1] << 8));
@@ -464,11 +465,11 @@ public static class WavPlayer
     /// records it for <see cref="CollectCompleted"/> to reap when playback finishes — winmm keeps
     /// reading the buffer after waveOutWrite returns, so the copy must outlive the call.
     /// </summary>
-    private static void QueueBuffer(byte[] data, ref IntPtr hWaveOut, ref List<(IntPtr headerPtr, IntPtr dataPtr)> pending, ref long pendingBytes)
+    private static void QueueBuffer(byte[] data, int bitsPerSample, ref IntPtr hWaveOut, ref List<(IntPtr headerPtr, IntPtr dataPtr)> pending, ref long pendingBytes)
     {
         // Mutates the caller's array in place; the callers here pass buffers that are not reused
         // afterwards.
-        ApplyGain(data, EffectiveGain(_volume));
+        ApplyGain(data, EffectiveGain(_volume), bitsPerSample);
         IntPtr dataPtr = Marshal.AllocHGlobal(data.Length);
         Marshal.Copy(data, 0, dataPtr, data.Length);
 

@@ -57,7 +57,8 @@ public sealed class PartyVoiceGate
             PauseReason = null;
             Mode = VoiceGateMode.Off;
 
-            return VoiceGateStep.None;
+            // A call still connected from the party we left is left too.
+            return _connected ? VoiceGateStep.Leave("left") : VoiceGateStep.None;
         }
 
         if (partyId != _party)

@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
 namespace Lanvodex.Tests;
 
 public class AccountTests
@@ -30,6 +33,29 @@ public class AccountTests
         Assert.DoesNotContain("signed in as", third);
         Assert.Contains("latest version 1.4.0", third);
         Assert.Null(UserScope.CurrentUserId);
+    }
+
+    [Fact]
+    public async Task AVersionFeedWithoutTheOptionalFlagsStillGivesTheVersion()
+    {
+        await Shell.SignUpAsync();
+        var feed = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        feed.MapGet("/functions/v1/version", () => Results.Text("""{"latestVersion":"1.5.0","regionAwareRoutingEnabled":null,"voiceCacheMaxMb":null}""", "application/json"));
+        await feed.StartAsync();
+        try
+        {
+            SupabaseAuthClient.SupabaseUrl = feed.Urls.First();
+            var result = await VersionCheckClient.CheckAsync(AppIdentity.Lanvodex);
+
+            Assert.True(result.Success);
+            Assert.Equal("1.5.0", result.LatestVersion);
+            Assert.Equal(200, result.VoiceCacheMaxMb);
+        }
+        finally
+        {
+            await feed.StopAsync();
+            Shell.UseBackend();
+        }
     }
 
     [Fact]

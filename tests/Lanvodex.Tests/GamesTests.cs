@@ -78,6 +78,8 @@ public class GamesTests
                 ",\"alive\":false,\"respawn_seconds\":26,\"buyback_cost\":610",
                 ",\"events\":[{\"event_type\":\"generic_event\",\"data\":\"{\\\"type\\\":\\\"CHAT_MESSAGE_HERO_KILL\\\",\\\"value\\\":250,\\\"time\\\":329,\\\"playerid1\\\":2,\\\"playerid2\\\":7}\"}]"),
             "dota2",
+            // An unkeyed payload between, after which the match's state is made anew.
+            () => http.PostAsync("", new StringContent($"{{\"map\":{{\"matchid\":\"0\",\"game_state\":\"DOTA_GAMERULES_STATE_HERO_SELECTION\"}},{Player}\"gold\":600}}}}")),
             Post("\"clock_time\":2400,\"game_state\":\"DOTA_GAMERULES_STATE_POST_GAME\",\"win_team\":\"radiant\"",
                 "\"kills\":5,\"deaths\":1,\"assists\":9,\"last_hits\":180,\"gpm\":512,\"xpm\":640", ",\"level\":22,\"alive\":true"),
             "dota2");
@@ -91,6 +93,10 @@ public class GamesTests
         Assert.Contains("The match ended: VICTORY - your team (Radiant) won. Duration 40:00.", output);
         Assert.Contains($"Dota 2: match {MatchId} finished as Underlord (Off Lane), won, KDA 5/1/9; ready for the role profile.", output);
         Assert.Contains("Match over: Won as Underlord (Off Lane), 5/1/9, 512 GPM / 640 XPM, 40 min. Saving this match", output);
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "WingHUD", "chats", UserScope.CurrentUserId ?? "_no_user", "Dota 2", "matches", MatchId + ".json");
+        for (var i = 0; i < 50 && !File.ReadAllText(file).Contains("\"MatchState\":\"ended\""); i++) await Task.Delay(100);
+        Assert.Contains("\"MatchState\":\"ended\"", File.ReadAllText(file));
     }
 
     [Fact]

@@ -55,6 +55,17 @@ public class SocialTests
     }
 
     [Fact]
+    public void LeavingThePartyLeavesItsCall()
+    {
+        var gate = new PartyVoiceGate();
+        var now = DateTime.UtcNow;
+        Assert.True(gate.SetParty(Guid.NewGuid(), 1, now).JoinCall);
+        gate.Connected(now);
+
+        Assert.Equal("left", gate.SetParty(null, 0, now).LeaveReason);
+    }
+
+    [Fact]
     public async Task LocalScenariosPlayAnInviteAndAKick()
     {
         string output = await Type("social local", "local invite",

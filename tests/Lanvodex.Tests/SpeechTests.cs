@@ -64,6 +64,13 @@ public class SpeechTests
     }
 
     [Fact]
+    public void ProseOpeningWithAHeaderWordIsSpokenAndASourcesListIsNot()
+    {
+        Assert.Equal("Sources say the patch is out.\nLink the towers.", SpeechTextCleaner.Clean("Sources say the patch is out.\nLink the towers."));
+        Assert.Equal("Buy blink.", SpeechTextCleaner.Clean("Buy blink.\nSources\nSee also: https://wiki.example.com/Blink"));
+    }
+
+    [Fact]
     public void VoicesFollowTheReplyLanguage()
     {
         var pt = TtsVoiceRouting.Defaults["pt"];

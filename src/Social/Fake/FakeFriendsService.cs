@@ -140,8 +140,8 @@ internal sealed class FakeFriendsService : IFriendsService
         lock (b.Gate)
         {
             // A request cancelled, or removed by a block, during the delay is gone here and the
-            // acceptance is skipped.
-            var req = b.Outgoing.FirstOrDefault(r => r.OtherUserId == userId);
+            // acceptance is skipped; an expired one left from before is not taken for it.
+            var req = b.Outgoing.FirstOrDefault(r => r.OtherUserId == userId && Live(r));
             if (req == null || !b.People.TryGetValue(userId, out var p)) return;
             b.Outgoing.Remove(req);
             b.AddFriend(p);

@@ -206,7 +206,7 @@ public sealed partial class FakePartyBackend
             Online: online,
             Game: online && p.ShowGame ? p.Game : null,
             InParty: online && partySize > 0,
-            PartySize: partySize,
+            PartySize: online ? partySize : 0,
             LastSeen: online ? null : p.LastSeen,
             Away: online && p.Away,
             AwaySince: online && p.Away ? p.AwaySince : null);

@@ -205,8 +205,10 @@ internal sealed class FakePartyVoice : IPartyVoice
     // report disconnected.
     internal void ResetForPartyEnd()
     {
+        bool wingmanWasSpeaking;
         lock (_lock)
         {
+            wingmanWasSpeaking = _wingmanAsker.HasValue;
             _joined = false;
             _speakingUntil.Clear();
             _selfMuted.Clear();
@@ -219,6 +221,10 @@ internal sealed class FakePartyVoice : IPartyVoice
         // empty.
         SetPeers(-1);
         SetState(VoiceState.Disconnected);
+        if (wingmanWasSpeaking)
+        {
+            RaiseWingman(null);
+        }
     }
 
     public void SetPushToTalk(bool pressed)
@@ -379,6 +385,15 @@ internal sealed class FakePartyVoice : IPartyVoice
         }
 
         SetState(down ? VoiceState.Reconnecting : VoiceState.Connected);
+        // A join made while the network was down connects only now: ticking and the room count,
+        // as in JoinAsync.
+        if (!down && RoomPeers < 0)
+        {
+            StartTicking();
+            int others;
+            lock (_backend.Gate) others = Math.Max(0, (_backend.CurrentParty?.Members.Count ?? 1) - 1);
+            SetPeers(others);
+        }
     }
 
     internal void RaiseMicMute(Guid userId)

@@ -157,11 +157,14 @@ public sealed class SupabaseRealtimeClient : IDisposable
 
                 using var beat = CancellationTokenSource.CreateLinkedTokenSource(stop);
                 var heartbeat = HeartbeatLoopAsync(ws, beat.Token);
-                await ReceiveLoopAsync(ws, stop).ConfigureAwait(false);
-                // The heartbeat loop is stopped and awaited before the finally block disposes the
-                // socket it uses.
-                beat.Cancel();
-                await heartbeat.ConfigureAwait(false);
+                // The heartbeat loop is stopped, also when the receive loop throws, and awaited
+                // before the finally block below disposes the socket it uses.
+                try { await ReceiveLoopAsync(ws, stop).ConfigureAwait(false); }
+                finally
+                {
+                    beat.Cancel();
+                    await heartbeat.ConfigureAwait(false);
+                }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {

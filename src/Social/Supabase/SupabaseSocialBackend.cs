@@ -116,7 +116,8 @@ public sealed class SupabaseSocialBackend : IDisposable
         var backend = new SupabaseSocialBackend(myId, ctx);
         var reply = await backend.Api.CallAsync("social-bootstrap", new { }, retryAllowed: true).ConfigureAwait(false);
         // Backend is null here. Callers must check Enabled before touching it; the half-built
-        // instance is not disposed.
+        // instance is disposed, with no offline heartbeat since it never went online.
+        if (!reply.Ok || !SocialJson.Bool(reply.Body, "enabled")) { backend._signedOff = true; backend.Dispose(); }
         if (!reply.Ok) return new(null!, false, reply.Error);
         // A disabled account returns SocialError.None, which is how the caller tells "not enabled"
         // apart from a failed call.
@@ -333,7 +334,9 @@ public sealed class SupabaseSocialBackend : IDisposable
             if (_refreshRunning) return;
             _refreshRunning = true;
         }
-        _ = Task.Run(RefreshLoopAsync); // fire-and-forget by design: the loop owns its state under Gate and exits on its own once the queue drains
+        // fire-and-forget by design: the loop owns its state under Gate and exits on its own once the queue drains;
+        // a loop that throws (the call or Apply) is retired so that the next push starts a new one
+        _ = Task.Run(RefreshLoopAsync).ContinueWith(_ => { lock (Gate) _refreshRunning = false; }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task RefreshLoopAsync()
@@ -576,19 +579,21 @@ public sealed class SupabaseSocialBackend : IDisposable
             var key = string.Join(",", ids);
             if (key == _presenceIdsKey) return;
             _presenceIdsKey = key;
+            // The filters are built under the same lock as the key, so a concurrent call cannot
+            // leave filters for another set than the stored key.
+            int ch = 0;
+            // Each channel gets at most PresenceIdsPerChannel ids. For example, 250 ids give channels
+            // 0, 1 and 2 with 100, 100 and 50 ids. An empty set subscribes nothing and leaves ch at 0.
+            for (int i = 0; i < ids.Count; i += PresenceIdsPerChannel, ch++)
+            {
+                string filter = "user_id=in.(" + string.Join(",", ids.Skip(i).Take(PresenceIdsPerChannel)) + ")";
+                _realtime.Subscribe($"social-presence-{ch}", [new("INSERT","presence",filter), new("UPDATE","presence",filter)], OnPresenceRow);
+            }
+            // Removes channels left over from a larger set. For example, going from 250 to 150 ids
+            // leaves ch at 2, so channel 2 is unsubscribed.
+            for (int c = ch; c < _presenceChannels; c++) _realtime.Unsubscribe($"social-presence-{c}");
+            _presenceChannels = ch;
         }
-        int ch = 0;
-        // Each channel gets at most PresenceIdsPerChannel ids. For example, 250 ids give channels
-        // 0, 1 and 2 with 100, 100 and 50 ids. An empty set subscribes nothing and leaves ch at 0.
-        for (int i = 0; i < ids.Count; i += PresenceIdsPerChannel, ch++)
-        {
-            string filter = "user_id=in.(" + string.Join(",", ids.Skip(i).Take(PresenceIdsPerChannel)) + ")";
-            _realtime.Subscribe($"social-presence-{ch}", [new("INSERT","presence",filter), new("UPDATE","presence",filter)], OnPresenceRow);
-        }
-        // Removes channels left over from a larger set. For example, going from 250 to 150 ids
-        // leaves ch at 2, so channel 2 is unsubscribed.
-        for (int c = ch; c < _presenceChannels; c++) _realtime.Unsubscribe($"social-presence-{c}");
-        _presenceChannels = ch;
     }
 
     /// <summary>Marks this account offline and, when a party is open, leaves it — using a token captured now, so the requests still go out while the app shuts down.</summary>
