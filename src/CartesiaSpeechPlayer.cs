@@ -105,7 +105,6 @@ namespace Lanvodex
                             {
                                 case CartesiaEventKind.Chunk:
                                     var data = ev.Audio;
-                                    int start = 0;
                                     if (carry != null) { var merged = new byte[data.Length + 1]; merged[0] = carry.Value; Buffer.BlockCopy(data, 0, merged, 1, data.Length); data = merged; carry = null; }
                                     // Audio is 16-bit PCM, so only whole two-byte samples are
                                     // written. A trailing odd byte is kept in carry and prepended
@@ -124,7 +123,7 @@ namespace Lanvodex
                                             result.TtfbMs = (int)Math.Max(0, Environment.TickCount64 - firstSendAt);
                                             try { onFirstAudio?.Invoke(); } catch { }
                                         }
-                                        for (int i = start; i < usable; i++) fullPcm.Add(data[i]);
+                                        for (int i = 0; i < usable; i++) fullPcm.Add(data[i]);
                                         pcm.WriteChunk(data, usable);
                                     }
                                     break;
@@ -213,7 +212,7 @@ namespace Lanvodex
                 if (_sink == null) result.SeamGapMsMax = WavPlayer.LastStreamingMaxGapMs;
                 // Assumes 24 kHz mono 16-bit audio; e.g. 48,000 bytes give 24,000 samples, which
                 // is 1,000 ms.
-                result.AudioMs = (int)(fullPcm.Count / 2 * 1000L / 24000);
+                result.AudioMs = (int)(fullPcm.Count / 2 * 1000L / CartesiaProtocol.SampleRate);
                 result.ErrorCode = errorCode;
 
                 // User-initiated stop is not a failure, so bail out cleanly.

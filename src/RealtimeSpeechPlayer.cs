@@ -52,7 +52,7 @@ public sealed class RealtimeSpeechPlayer
         var fullPcm = new List<byte>();
         var playTask = _sink != null
             ? Task.Run(() => _sink(pcm))
-            : Task.Run(() => WavPlayer.PlayStreaming(pcm, 24000, 1, 16, _p.OutputDeviceName));
+            : Task.Run(() => WavPlayer.PlayStreaming(pcm, RealtimeProtocol.SampleRate, 1, 16, _p.OutputDeviceName));
 
         RealtimeSession session = null;
         try
@@ -316,7 +316,7 @@ public sealed class RealtimeSpeechPlayer
 
         // 2 bytes per mono sample at 24 kHz. Example: 48000 bytes is 24000 samples, which is 1000
         // ms.
-        result.AudioMs = (int)(fullPcm.Count / 2 * 1000L / 24000L);
+        result.AudioMs = (int)(fullPcm.Count / 2 * 1000L / RealtimeProtocol.SampleRate);
         result.ErrorCode = errorCode;
         result.RealtimeUsage = usage;
 
