@@ -168,7 +168,7 @@ public static class WavPlayer
     {
         LastError = null;
         IntPtr hWaveOut = IntPtr.Zero;
-        IntPtr headerPtr = IntPtr.Zero;
+        IntPtr dataPtr = IntPtr.Zero;
 
         try
         {
@@ -203,12 +203,12 @@ public static class WavPlayer
             // changes during playback only affect the device volume part.
             ApplyGain(data, EffectiveGain(_volume), format.wBitsPerSample);
 
-            headerPtr = Marshal.AllocHGlobal(pcmLength);
-            Marshal.Copy(data, 0, headerPtr, pcmLength);
+            dataPtr = Marshal.AllocHGlobal(pcmLength);
+            Marshal.Copy(data, 0, dataPtr, pcmLength);
 
             var header = new WAVEHDR
             {
-                lpData = headerPtr,
+                lpData = dataPtr,
                 dwBufferLength = (uint)pcmLength
             };
 
@@ -236,8 +236,8 @@ public static class WavPlayer
             _activeHandle = IntPtr.Zero;
             if (hWaveOut != IntPtr.Zero)
                 waveOutClose(hWaveOut);
-            if (headerPtr != IntPtr.Zero)
-                Marshal.FreeHGlobal(headerPtr);
+            if (dataPtr != IntPtr.Zero)
+                Marshal.FreeHGlobal(dataPtr);
         }
     }
 
@@ -286,9 +286,9 @@ public static class WavPlayer
             _activeHandle = hWaveOut;
             waveOutSetVolume(hWaveOut, IsMuted ? VolumeMuted : PackVolume(_volume));
 
-            // Bytes per whole frame across all channels, despite the name; used to keep every
+            // Bytes per whole frame across all channels; used to keep every
             // queued buffer frame-aligned.
-            int bytesPerSample = channels * bitsPerSample / 8;
+            int bytesPerFrame = channels * bitsPerSample / 8;
 
             // Reads can end in the middle of a frame. Writing that partial frame would shift
             // every later sample, so hold the partial tail back and prepend it to the next read.
@@ -312,7 +312,7 @@ public static class WavPlayer
                 LastStreamingBytesReceived += bytesRead;
                 byte[] fresh = new byte[bytesRead];
                 Array.Copy(readBuffer, fresh, bytesRead);
-                fresh = RebatchToFrames(fresh, ref carry, bytesPerSample);
+                fresh = RebatchToFrames(fresh, ref carry, bytesPerFrame);
                 // A read smaller than one frame leaves everything in carry and queues nothing.
                 if (fresh.Length == 0) continue;
 
@@ -425,8 +425,8 @@ public static class WavPlayer
     {
         // Example: level 0.25 gives gain 0.5, so 32767 per channel; any level of 0.5 or more gives
         // 65535, full device volume.
-        uint small = (uint)(Math.Min(EffectiveGain(level), 1.0) * 0xFFFF);
-        return (small << 16) | small;
+        uint channelVolume = (uint)(Math.Min(EffectiveGain(level), 1.0) * 0xFFFF);
+        return (channelVolume << 16) | channelVolume;
     }
 
     /// <summary>
@@ -491,9 +491,9 @@ public static class WavPlayer
     /// returning only whole-frame bytes and updating the stored tail. A read that is already
     /// frame-aligned with an empty tail passes through untouched rather than being copied.
     /// </summary>
-    private static byte[] RebatchToFrames(byte[] incoming, ref byte[] carry, int bytesPerSample)
+    private static byte[] RebatchToFrames(byte[] incoming, ref byte[] carry, int bytesPerFrame)
     {
-        if (carry.Length == 0 && incoming.Length % bytesPerSample == 0)
+        if (carry.Length == 0 && incoming.Length % bytesPerFrame == 0)
             return incoming;
 
         byte[] combined = new byte[carry.Length + incoming.Length];
@@ -502,7 +502,7 @@ public static class WavPlayer
 
         // Example: 4-byte frames, 1 carried byte and 8190 new bytes combine to 8191, so 8188 are
         // returned and 3 carried forward.
-        int aligned = combined.Length - (combined.Length % bytesPerSample);
+        int aligned = combined.Length - (combined.Length % bytesPerFrame);
         carry = combined[aligned..];
         return aligned == combined.Length ? combined : combined[..aligned];
     }
