@@ -152,13 +152,13 @@ public static class RealtimeProtocol
         if (!resp.TryGetProperty("usage", out var u) || u.ValueKind != JsonValueKind.Object)
             return default;
         // Each count is 0 when its object or field is absent or not a 32-bit integer.
-        static int Int(JsonElement o, string f, string g)
-            => o.TryGetProperty(f, out var sub) && sub.ValueKind == JsonValueKind.Object
-               && sub.TryGetProperty(g, out var v) && v.TryGetInt32(out var n) ? n : 0;
+        static int Int(JsonElement o, string details, string field)
+            => o.TryGetProperty(details, out var sub) && sub.ValueKind == JsonValueKind.Object
+               && sub.TryGetProperty(field, out var v) && v.TryGetInt32(out var n) ? n : 0;
         // Cached tokens sit directly on input_token_details, unlike the three counts read through
         // Int, which are one level deeper.
-        var cached = u.TryGetProperty("input_token_details", out var id) && id.ValueKind == JsonValueKind.Object
-            && id.TryGetProperty("cached_tokens", out var c) && c.TryGetInt32(out var cn) ? cn : 0;
+        var cached = u.TryGetProperty("input_token_details", out var inputDetails) && inputDetails.ValueKind == JsonValueKind.Object
+            && inputDetails.TryGetProperty("cached_tokens", out var c) && c.TryGetInt32(out var cn) ? cn : 0;
         return new RealtimeUsage(
             Int(u, "output_token_details", "audio_tokens"),
             Int(u, "output_token_details", "text_tokens"),

@@ -169,8 +169,8 @@ public sealed class RealtimeSpeechPlayer
                             case RealtimeEventKind.ResponseCreated:
                                 // The tag is the sentence index sent with BuildSpeak. It maps the
                                 // response id to its piece.
-                                if (evt.ResponseId != null && int.TryParse(evt.Tag, out var tag1))
-                                    byResponse[evt.ResponseId] = tag1;
+                                if (evt.ResponseId != null && int.TryParse(evt.Tag, out var tag))
+                                    byResponse[evt.ResponseId] = tag;
                                 break;
                             case RealtimeEventKind.AudioDelta:
                                 if (evt.ResponseId != null && byResponse.TryGetValue(evt.ResponseId, out var idx))
@@ -182,17 +182,17 @@ public sealed class RealtimeSpeechPlayer
                                 }
                                 break;
                             case RealtimeEventKind.ResponseDone:
-                                if (evt.ResponseId != null && byResponse.TryGetValue(evt.ResponseId, out var idx2))
+                                if (evt.ResponseId != null && byResponse.TryGetValue(evt.ResponseId, out var doneIdx))
                                 {
                                     // Usage is summed across sentences.
                                     usage = usage + evt.Usage;
-                                    pieces[idx2].Done = true;
+                                    pieces[doneIdx].Done = true;
                                     // A null status counts as success. Any status other than
                                     // completed marks the piece failed, and only the first such
                                     // message is kept.
                                     if (evt.Status != "completed" && evt.Status != null)
                                     {
-                                        pieces[idx2].Failed = true;
+                                        pieces[doneIdx].Failed = true;
                                         errorMessage ??= $"A sentence ended as '{evt.Status}'.";
                                     }
                                     inFlight--;
