@@ -6,7 +6,7 @@ namespace Lanvodex.Social;
 /// One message in a party's shared channel. The wire vocabulary the Party
 /// worker's Durable Object stores, drains and redistributes is exactly this
 /// shape. <see cref="AuthorId"/> and timestamps are stamped by the server so
-/// senders cannot spoof them (design spec: Wingman-aware party, invariants 2/8).
+/// senders cannot spoof them.
 /// </summary>
 public sealed record PartyMessage(
     Guid Id,
@@ -38,8 +38,7 @@ public sealed record PartyImageUpload(
 
 /// <summary>
 /// Everything that can go wrong asking for voice. Never carries a token: a
-/// bad credential would otherwise end up in a toast (design spec: Lanvodex Party
-/// v1, voice failure vocabulary).
+/// bad credential would otherwise end up in a toast.
 /// </summary>
 public sealed record VoiceError(VoiceErrorKind Kind, string? Detail = null);
 
