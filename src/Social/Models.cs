@@ -51,7 +51,7 @@ public sealed record VoiceGrant(
     string Room,
     string Token,
     DateTimeOffset ExpiresAt,
-    int IdleMinutes = 20);
+    int IdleMinutes = SocialLimits.VoiceIdleMinutesDefault);
 
 /// <summary>
 /// The single object the app shell shares with the UI: one backend name and

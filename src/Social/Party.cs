@@ -18,7 +18,7 @@ public sealed record Party(
     /// <summary>
     /// Cap is six; &gt;= still reports full if the list ever exceeds six.
     /// </summary>
-    public bool IsFull => Members.Count >= 6;
+    public bool IsFull => Members.Count >= SocialLimits.MaxPartySize;
     /// <summary>
     /// Null when the user is absent; duplicates return the first match.
     /// </summary>

@@ -124,7 +124,7 @@ internal sealed class FakeFriendsService : IFriendsService
         // Only a live outgoing request blocks a resend; an expired one stays in the list but no
         // longer counts.
         if (b.Outgoing.Any(r => r.OtherUserId == target.Id && Live(r))) return SocialError.RequestPending;
-        if (b.FriendsById.Count >= 200) return SocialError.FriendLimitReached;
+        if (b.FriendsById.Count >= SocialLimits.FriendLimit) return SocialError.FriendLimitReached;
         if (target.Policy == FriendAddPolicy.Nobody) return SocialError.NotAllowed;
         // Party membership stands in for the Steam-friends condition, so such people can be added
         // from a party but not by code.
@@ -164,7 +164,7 @@ internal sealed class FakeFriendsService : IFriendsService
             if (!Live(req)) { b.Incoming.Remove(req); return SocialError.InviteExpired; }
             // The cap is checked before removal, so a full list leaves the request in place to
             // accept later.
-            if (b.FriendsById.Count >= 200) return SocialError.FriendLimitReached;
+            if (b.FriendsById.Count >= SocialLimits.FriendLimit) return SocialError.FriendLimitReached;
             b.Incoming.Remove(req);
             // If the sender is unknown, the request is still consumed but no friend is added.
             if (b.People.TryGetValue(req.OtherUserId, out var p)) b.AddFriend(p);
@@ -320,7 +320,7 @@ internal sealed class FakeFriendsService : IFriendsService
         await b.Latency();
         if (b.NetworkDown) return SocialError.Network;
         // Size limit is 150 KiB, which is 153,600 bytes; an empty array is also refused.
-        if (webp.Length == 0 || webp.Length > 150 * 1024) return SocialError.NotAllowed;
+        if (webp.Length == 0 || webp.Length > SocialLimits.AvatarMaxBytes) return SocialError.NotAllowed;
         string url = FakePartyBackend.StoreAvatar(webp);
         lock (b.Gate) b.Me = b.Me with { AvatarUrl = url };
         // Called outside the lock, after Me is updated, so the refreshed member row sees the new

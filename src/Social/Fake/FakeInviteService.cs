@@ -32,9 +32,9 @@ internal sealed class FakeInviteService : IInviteService
             // Asking for a link moves the party's link expiry to seven days from now, which
             // re-opens an expired link.
             if (p.Locked && p.OwnerId != b.MeId) return SocialError.PartyLocked;
-            p.InviteExpiresAt = DateTimeOffset.UtcNow.AddDays(7);
+            p.InviteExpiresAt = DateTimeOffset.UtcNow.AddDays(SocialLimits.PartyInviteExpiryDays);
             return SocialResult<PartyInviteLink>.Success(
-                new PartyInviteLink(p.Code, "https://party-links.example/p/" + p.Code, p.InviteExpiresAt));
+                new PartyInviteLink(p.Code, SocialLimits.InviteLinkBase + p.Code, p.InviteExpiresAt));
         }
     }
 

@@ -23,7 +23,7 @@ internal sealed class FakeParty
     /// Evaluated once per instance at construction, so each party's invite expires seven days after
     /// it was created here.
     /// </summary>
-    public DateTimeOffset InviteExpiresAt { get; set; } = DateTimeOffset.UtcNow.AddDays(7);
+    public DateTimeOffset InviteExpiresAt { get; set; } = DateTimeOffset.UtcNow.AddDays(SocialLimits.PartyInviteExpiryDays);
     public List<PartyMember> Members { get; } = new();
     public List<PartyMessage> History { get; } = new();
 

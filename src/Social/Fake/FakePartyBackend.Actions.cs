@@ -136,7 +136,7 @@ public sealed partial class FakePartyBackend
         {
             if (CurrentParty == null) return SocialError.NotInParty;
             // A party holds at most 6 members; this limit is used throughout this file.
-            if (CurrentParty.Members.Count >= 6) return SocialError.PartyFull;
+            if (CurrentParty.Members.Count >= SocialLimits.MaxPartySize) return SocialError.PartyFull;
 
             var inParty = CurrentParty.Members.Select(m => m.UserId).ToHashSet();
             // Blocked people in either direction are skipped. Friends come from FriendsById, and
@@ -163,7 +163,7 @@ public sealed partial class FakePartyBackend
             if (CurrentParty == null) return SocialError.NotInParty;
             // Adding someone already in the party counts as success and posts nothing.
             if (CurrentParty.Members.Any(m => m.UserId == userId)) return SocialResult.Success;
-            if (CurrentParty.Members.Count >= 6) return SocialError.PartyFull;
+            if (CurrentParty.Members.Count >= SocialLimits.MaxPartySize) return SocialError.PartyFull;
             if (!People.TryGetValue(userId, out var found)) return SocialError.NotFound;
             party = CurrentParty;
             p = found;
@@ -253,7 +253,7 @@ public sealed partial class FakePartyBackend
             int count;
             lock (Gate) count = CurrentParty?.Members.Count ?? 0;
             // The loop stops at the target, at the cap, or when an add fails, so it cannot spin.
-            if (count >= wanted || count >= 6) break;
+            if (count >= wanted || count >= SocialLimits.MaxPartySize) break;
             if (!AddMemberToMyParty().Ok) break;
         }
         Guid leaderId;
@@ -566,7 +566,7 @@ public sealed partial class FakePartyBackend
             // The invite expires 10 minutes after it is sent and carries the party's member count
             // at invite time.
             invite = new PartyInvite(Guid.NewGuid(), sizeParty.Id, sizeParty.Code, inviter.Id, inviter.Name, inviter.Game,
-                sizeParty.Members.Count, now, now.AddMinutes(10), inviter.AvatarUrl);
+                sizeParty.Members.Count, now, now.AddMinutes(SocialLimits.PartyInvitePendingMinutes), inviter.AvatarUrl);
             Invites.Add(invite);
         }
         RaiseInviteReceived(invite);
@@ -593,7 +593,7 @@ public sealed partial class FakePartyBackend
             {
                 // Filling adds strangers up to 6 without posting system lines. Clearing leaves the
                 // members' RemotePartyCode set.
-                if (fill) while (party.Members.Count < 6)
+                if (fill) while (party.Members.Count < SocialLimits.MaxPartySize)
                 {
                     var m = NewPerson(presence: FakePresence.InDota2);
                     m.RemotePartyCode = party.Code;

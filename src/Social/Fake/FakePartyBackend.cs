@@ -87,7 +87,7 @@ public sealed partial class FakePartyBackend
     private readonly FakeInviteService _invites;
 
     /// <summary>Minutes a teammate may sit idle in voice; defaults to 20.</summary>
-    public int VoiceIdleMinutes { get; set; } = 20;
+    public int VoiceIdleMinutes { get; set; } = SocialLimits.VoiceIdleMinutesDefault;
 
     /// <summary>
     /// Services are built before seeding; the seed only fills collections and raises no events, so
@@ -160,8 +160,8 @@ public sealed partial class FakePartyBackend
     internal static string ClampName(string name)
     {
         var n = (name ?? "").Trim();
-        if (n.Length < 3) n = n.PadRight(3, '_');
-        return n.Length <= 20 ? n : n[..20];
+        if (n.Length < SocialLimits.DisplayNameMinLength) n = n.PadRight(SocialLimits.DisplayNameMinLength, '_');
+        return n.Length <= SocialLimits.DisplayNameMaxLength ? n : n[..SocialLimits.DisplayNameMaxLength];
     }
 
     internal bool IsBlockedEitherWay(Guid userId)
@@ -439,7 +439,7 @@ public sealed partial class FakePartyBackend
     {
         var now = DateTimeOffset.UtcNow;
         // Requests expire 14 days after creation.
-        return new FriendRequest(Guid.NewGuid(), p.Id, p.Name, p.AvatarUrl, dir, src, now, now.AddDays(14));
+        return new FriendRequest(Guid.NewGuid(), p.Id, p.Name, p.AvatarUrl, dir, src, now, now.AddDays(SocialLimits.FriendRequestExpiryDays));
     }
 
     internal FakeParty NewParty(Guid ownerId)

@@ -39,7 +39,7 @@ internal sealed class FakePartyChat : IPartyChat
         // before latency, so these return at once.
         var body = (text ?? string.Empty).Trim();
         if (body.Length == 0) return SocialResult.Success;
-        if (SocialLimits.MessageLength(body) > 1000) return SocialError.MessageTooLong;
+        if (SocialLimits.MessageLength(body) > SocialLimits.PartyMessageMaxLength) return SocialError.MessageTooLong;
         await b.Latency();
         if (b.NetworkDown) return SocialError.Network;
         string me;
@@ -89,10 +89,10 @@ internal sealed class FakePartyChat : IPartyChat
     public async Task<SocialResult> SendImageAsync(string caption, PartyImageUpload image, PartyImageGroup? group = null)
     {
         var text = (caption ?? string.Empty).Trim();
-        if (SocialLimits.MessageLength(text) > 1000) return SocialError.MessageTooLong;
+        if (SocialLimits.MessageLength(text) > SocialLimits.PartyMessageMaxLength) return SocialError.MessageTooLong;
         // GIFs may be up to 2,000,000 bytes and other types 400,000; an empty image is refused
         // too.
-        var max = image.Mime == "image/gif" ? 2000000 : 400000;
+        var max = image.Mime == "image/gif" ? SocialLimits.PartyImageMaxGifBytes : SocialLimits.PartyImageMaxJpegBytes;
         if (image.Bytes.Length == 0 || image.Bytes.Length > max) return SocialError.NotAllowed;
         await b.Latency();
         if (b.NetworkDown || b.ImageUploadFails) return SocialError.Network;
@@ -107,7 +107,7 @@ internal sealed class FakePartyChat : IPartyChat
             // oldest ages out.
             while (_imageTimes.Count > 0 && now - _imageTimes.Peek() > TimeSpan.FromMinutes(10))
                 _imageTimes.Dequeue();
-            if (_imageTimes.Count >= 30) return SocialError.RateLimited;
+            if (_imageTimes.Count >= SocialLimits.PartyImagesPer10Minutes) return SocialError.RateLimited;
             // The slot is taken before posting, so it stays counted even though posting happens
             // outside the gate.
             _imageTimes.Enqueue(now);

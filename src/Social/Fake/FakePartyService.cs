@@ -104,7 +104,7 @@ internal sealed class FakePartyService : IPartyService
             // harmless.
             if (p.Members.Any(m => m.UserId == friendId)) return SocialResult.Success;
             // Six members is the cap, checked the same way in JoinAsync.
-            if (p.Members.Count >= 6) return SocialError.PartyFull;
+            if (p.Members.Count >= SocialLimits.MaxPartySize) return SocialError.PartyFull;
             // A locked party still lets its owner invite; only other members are refused.
             if (p.Locked && p.OwnerId != b.MeId) return SocialError.PartyLocked;
             if (b.IsBlockedEitherWay(friendId)) return SocialError.Blocked;
@@ -160,7 +160,7 @@ internal sealed class FakePartyService : IPartyService
             }
             // An empty party is treated as gone and reported as expired, not as invalid.
             if (party.Members.Count == 0) return SocialError.InviteExpired;
-            if (party.Members.Count >= 6) return SocialError.PartyFull;
+            if (party.Members.Count >= SocialLimits.MaxPartySize) return SocialError.PartyFull;
             if (party.Locked) return SocialError.PartyLocked;
             // A block in either direction with any single member refuses the join.
             if (party.Members.Any(m => b.IsBlockedEitherWay(m.UserId))) return SocialError.Blocked;
@@ -296,7 +296,7 @@ internal sealed class FakePartyService : IPartyService
             // The grant is valid for ten minutes from the moment it is issued.
             return SocialResult<VoiceGrant>.Success(new VoiceGrant(
                 "wss://voice.fake.invalid", $"party-{p.Id:N}", "fake-token",
-                DateTimeOffset.UtcNow.AddMinutes(10), b.VoiceIdleMinutes));
+                DateTimeOffset.UtcNow.AddMinutes(SocialLimits.VoiceTokenTtlMinutes), b.VoiceIdleMinutes));
         }
     }
 

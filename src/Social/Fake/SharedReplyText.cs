@@ -20,8 +20,8 @@ public static class SharedReplyText
         var body = plain[cut..].Trim();
         if (body.Length == 0) body = title; // short replies are all title, twice
         // Bodies over 8000 characters are shortened by ReplyGist.
-        if (body.Length > 8000)
-            body = ReplyGist.Truncate(body, 8000);
+        if (body.Length > SocialLimits.SharedReplyExcerptMaxLength)
+            body = ReplyGist.Truncate(body, SocialLimits.SharedReplyExcerptMaxLength);
         return (title, body);
     }
 }
