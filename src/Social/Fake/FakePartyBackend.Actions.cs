@@ -535,7 +535,7 @@ public sealed partial class FakePartyBackend
         // A friend who is online and not already with me is preferred; otherwise a new stranger in
         // Dota 2 is created.
         var inviter = PickOnlineFriendNotInMyParty() ?? NewPerson(presence: FakePresence.InDota2);
-        var sizeParty = NewParty(inviter.Id);
+        var inviterParty = NewParty(inviter.Id);
         PartyMember ownerMember;
         PartyInvite invite;
         lock (Gate)
@@ -544,29 +544,29 @@ public sealed partial class FakePartyBackend
             inviter.Game ??= "Dota 2";
             // The inviter and the extra members carry this code, so presence reports their party
             // size.
-            inviter.RemotePartyCode = sizeParty.Code;
+            inviter.RemotePartyCode = inviterParty.Code;
             ownerMember = MemberFor(inviter, owner: true);
-            sizeParty.Members.Add(ownerMember);
-            sizeParty.History.Add(SysLine(PartySystemEvent.PartyCreated, inviter.Name));
+            inviterParty.Members.Add(ownerMember);
+            inviterParty.History.Add(SysLine(PartySystemEvent.PartyCreated, inviter.Name));
 
             // The owner plus 5 makes 6, which is full; otherwise the party has 2 members.
             int size = full ? 5 : 1;
             for (int i = 0; i < size; i++)
             {
                 var m = NewPerson(presence: FakePresence.InDota2);
-                m.RemotePartyCode = sizeParty.Code;
-                sizeParty.Members.Add(MemberFor(m));
-                sizeParty.History.Add(SysLine(PartySystemEvent.MemberJoined, m.Name));
+                m.RemotePartyCode = inviterParty.Code;
+                inviterParty.Members.Add(MemberFor(m));
+                inviterParty.History.Add(SysLine(PartySystemEvent.MemberJoined, m.Name));
             }
 
-            sizeParty.History.Add(new PartyMessage(Guid.NewGuid(), PartyMessageKind.Text, DateTimeOffset.UtcNow.AddMinutes(-1),
+            inviterParty.History.Add(new PartyMessage(Guid.NewGuid(), PartyMessageKind.Text, DateTimeOffset.UtcNow.AddMinutes(-1),
                 inviter.Id, inviter.Name, "queueing ranked in 5, join up", null, null, null, WingmanContextSource.None, null, null, null, null, null));
 
             var now = DateTimeOffset.UtcNow;
             // The invite expires 10 minutes after it is sent and carries the party's member count
             // at invite time.
-            invite = new PartyInvite(Guid.NewGuid(), sizeParty.Id, sizeParty.Code, inviter.Id, inviter.Name, inviter.Game,
-                sizeParty.Members.Count, now, now.AddMinutes(SocialLimits.PartyInvitePendingMinutes), inviter.AvatarUrl);
+            invite = new PartyInvite(Guid.NewGuid(), inviterParty.Id, inviterParty.Code, inviter.Id, inviter.Name, inviter.Game,
+                inviterParty.Members.Count, now, now.AddMinutes(SocialLimits.PartyInvitePendingMinutes), inviter.AvatarUrl);
             Invites.Add(invite);
         }
         RaiseInviteReceived(invite);
@@ -609,11 +609,11 @@ public sealed partial class FakePartyBackend
     /// <summary>Someone declines my outgoing Dota invite.</summary>
     public void FriendDeclinesMyInvite()
     {
-        Guid any;
+        Guid declinerId;
         // This picks the first online friend outside my party; with none, Guid.Empty comes back
         // and no event fires.
-        lock (Gate) any = FriendsById.Keys.FirstOrDefault(IsOnlineOutsideMyParty);
-        if (any != default) RaiseInviteDeclined(any);
+        lock (Gate) declinerId = FriendsById.Keys.FirstOrDefault(IsOnlineOutsideMyParty);
+        if (declinerId != default) RaiseInviteDeclined(declinerId);
     }
 
     /// <summary>Clear incoming invites and incoming friend requests — a clean notification menu for screenshots.</summary>
