@@ -285,7 +285,7 @@ internal static class SocialJson
         if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(room) || string.IsNullOrEmpty(token)) return null;
         var idle = Int(e, "idleMinutes");
         // A missing, zero or negative idle limit falls back to 20 minutes.
-        return new VoiceGrant(url, room, token, Time(e, "expiresAt"), idle > 0 ? idle : 20);
+        return new VoiceGrant(url, room, token, Time(e, "expiresAt"), idle > 0 ? idle : SocialLimits.VoiceIdleMinutesDefault);
     }
 
     public static PartyInvite Invite(JsonElement e) => new(

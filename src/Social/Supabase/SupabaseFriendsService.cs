@@ -137,7 +137,7 @@ internal sealed class SupabaseFriendsService : IFriendsService
     {
         // 150 KiB cap, checked before base64 grows the payload by about a third, so 150 KiB
         // becomes roughly 200 KiB on the wire.
-        if (webp.Length == 0 || webp.Length > 150 * 1024) return SocialError.NotAllowed;
+        if (webp.Length == 0 || webp.Length > SocialLimits.AvatarMaxBytes) return SocialError.NotAllowed;
         return await AvatarAsync(new { action = "set", data = Convert.ToBase64String(webp) });
     }
 

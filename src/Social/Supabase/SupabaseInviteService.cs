@@ -31,7 +31,7 @@ internal sealed class SupabaseInviteService : IInviteService
         if (!r.Ok) return (SocialResult<PartyInviteLink>)r.Error;
         string code = SocialJson.Str(r.Body, "code") ?? "";
         return SocialResult<PartyInviteLink>.Success(new PartyInviteLink(code,
-            SocialJson.Str(r.Body, "url") ?? "https://party-links.example/p/" + code,
+            SocialJson.Str(r.Body, "url") ?? SocialLimits.InviteLinkBase + code,
             SocialJson.Time(r.Body, "expiresAt")));
     }
 

@@ -48,7 +48,7 @@ internal sealed class SupabasePartyChat : IPartyChat
         string body = (text ?? "").Trim();
         // Empty or whitespace-only text reports success without any request going out.
         if (body.Length == 0) return SocialResult.Success;   // whitespace only
-        if (SocialLimits.MessageLength(body) > 1000)
+        if (SocialLimits.MessageLength(body) > SocialLimits.PartyMessageMaxLength)
             return (SocialResult)SocialError.MessageTooLong;
         return await Post(new { op = "send", text = body });
     }
@@ -57,11 +57,11 @@ internal sealed class SupabasePartyChat : IPartyChat
                                                    PartyImageGroup group = null)
     {
         string description = (caption ?? "").Trim();
-        if (SocialLimits.MessageLength(description) > 1000)
+        if (SocialLimits.MessageLength(description) > SocialLimits.PartyMessageMaxLength)
             return (SocialResult)SocialError.MessageTooLong;
         // GIFs may be up to 2,000,000 bytes and any other type up to 400,000, so a 500,000-byte
         // PNG is refused while the same size as a GIF is sent.
-        int cap = image.Mime == "image/gif" ? 2_000_000 : 400_000;
+        int cap = image.Mime == "image/gif" ? SocialLimits.PartyImageMaxGifBytes : SocialLimits.PartyImageMaxJpegBytes;
         if (image.Bytes.Length == 0 || image.Bytes.Length > cap)
             return (SocialResult)SocialError.NotAllowed;
         return await Post(new

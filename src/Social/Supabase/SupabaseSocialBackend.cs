@@ -90,7 +90,7 @@ public sealed class SupabaseSocialBackend : IDisposable
     /// <summary>A fresh, unopened socket — a socket is disposed and replaced on every Offline toggle.</summary>
     private SupabaseRealtimeClient NewRealtime()
     {
-        var client = new SupabaseRealtimeClient(SupabaseAuthClient.SupabaseUrl, "YOUR_SUPABASE_ANON_KEY",
+        var client = new SupabaseRealtimeClient(SupabaseAuthClient.SupabaseUrl, SupabaseAuthClient.AnonKey,
             async () => { await AuthStore.EnsureValidAsync().ConfigureAwait(false); return AuthStore.Current?.AccessToken; }); // null never connects
         // After a reconnect, every part is re-read, since pushes sent while the socket was down
         // were missed.
