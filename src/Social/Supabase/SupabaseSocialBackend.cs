@@ -269,24 +269,24 @@ public sealed class SupabaseSocialBackend : IDisposable
 
     internal void OnPartyMessage(PartyMessage message, Guid? partyId)
     {
-        bool directMessage, refresh;
+        bool unread, refresh;
         lock (Gate)
         {
             if (CurrentParty == null || (partyId != null && partyId != CurrentParty.Id)) // a message for another party must not become a chat line in the one open now
             {
                 // outside the open party: re-read instead of appending it here
-                directMessage = true; refresh = true;
+                unread = true; refresh = true;
             }
             else
             {
-                directMessage = false;
+                unread = false;
                 // This de-duplicates on Id against the list an earlier read or push already
                 // filled, so a message delivered both ways is shown and counted once.
                 if (Messages.Any(m => m.Id == message.Id)) return; // already delivered by an earlier read
                 Messages.Add(message);
                 refresh = false;
-                directMessage = CountsAsUnread(message);
-                if (directMessage) UnreadCount++;
+                unread = CountsAsUnread(message);
+                if (unread) UnreadCount++;
             }
         }
         if (refresh)
@@ -297,7 +297,7 @@ public sealed class SupabaseSocialBackend : IDisposable
         else
         {
             _chat.RaiseReceived(message);
-            if (directMessage) RaiseChatChanged();
+            if (unread) RaiseChatChanged();
         }
     }
 
@@ -379,7 +379,7 @@ public sealed class SupabaseSocialBackend : IDisposable
     internal void Apply(JsonElement body, IReadOnlyCollection<string> parts, bool initial, int? epoch = null)
     {
         bool friendsChanged = false, partyChanged = false, chatChanged = false, refresh = false;
-        var newInviteIds = new HashSet<Guid>();
+        var presenceChangedIds = new HashSet<Guid>();
         var liveInvites = new List<PartyInvite>();
 
         PartyEndReason? ended = null;
@@ -412,11 +412,11 @@ public sealed class SupabaseSocialBackend : IDisposable
                     var friend = SocialJson.Friend(f);
                     Friends[friend.UserId] = friend;
                     if (f.TryGetProperty("presence", out var p)) Presence[friend.UserId] = SocialJson.Presence(p);
-                    newInviteIds.Add(friend.UserId);
+                    presenceChangedIds.Add(friend.UserId);
                 }
                 // Friends that dropped out of the list also get a presence event, so their badge
                 // is refreshed or cleared.
-                foreach (var removed in before.Where(id => !Friends.ContainsKey(id))) newInviteIds.Add(removed);
+                foreach (var removed in before.Where(id => !Friends.ContainsKey(id))) presenceChangedIds.Add(removed);
                 friendsChanged = true;
             }
             if (parts.Contains("requests"))
@@ -468,7 +468,7 @@ public sealed class SupabaseSocialBackend : IDisposable
                         // PartySize is taken from this read's roster. For example, a four-member
                         // party gives PartySize 4 to every other member whose presence changed.
                         Presence[fm.userId] = (prev ?? PresenceState.Unknown) with { Online = fm.online, Game = fm.game, InParty = true, PartySize = party.Members.Count, Away = fm.awayFlag, AwaySince = fm.awaySince };
-                        newInviteIds.Add(fm.userId);
+                        presenceChangedIds.Add(fm.userId);
                     }
                     if (pj.TryGetProperty("messages", out var msgs) && msgs.ValueKind == JsonValueKind.Array)
                     {
@@ -511,7 +511,7 @@ public sealed class SupabaseSocialBackend : IDisposable
         if (ended is { } r) ExitParty(r);
         if (refresh) RequestRefresh("party", "messages");
         if (friendsChanged) RaiseFriendsChanged();
-        foreach (var id in newInviteIds) RaisePresenceChanged(id);
+        foreach (var id in presenceChangedIds) RaisePresenceChanged(id);
         if (partyChanged) RaisePartyChanged();
         if (chatChanged) RaiseChatChanged();
         foreach (var invite in liveInvites) _party.RaiseInviteReceived(invite); // raised outside the lock, after the state above is settled
