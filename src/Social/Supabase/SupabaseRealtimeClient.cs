@@ -216,7 +216,7 @@ public sealed class SupabaseRealtimeClient : IDisposable
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(HeartbeatInterval, ct).ConfigureAwait(false);
-                string r;
+                string heartbeatRef;
                 lock (_gate)
                 {
                     // The previous heartbeat got no reply within a whole interval of 25 seconds,
@@ -228,12 +228,12 @@ public sealed class SupabaseRealtimeClient : IDisposable
                         ws.Abort();
                         return;
                     }
-                    r = NextRef();
+                    heartbeatRef = NextRef();
                     // The ref is recorded before sending so that a fast reply cannot arrive before
                     // it is known.
-                    _pendingHeartbeat = r;
+                    _pendingHeartbeat = heartbeatRef;
                 }
-                await SendAsync(ws, "phoenix", "heartbeat", new JsonObject(), r, null)
+                await SendAsync(ws, "phoenix", "heartbeat", new JsonObject(), heartbeatRef, null)
                     .ConfigureAwait(false);
                 await ResendTokenIfRefreshedAsync(ws).ConfigureAwait(false);
             }
@@ -305,7 +305,7 @@ public sealed class SupabaseRealtimeClient : IDisposable
         var root = doc.RootElement;
         string topic = Str(root, "topic") ?? "";
         string ev = Str(root, "event") ?? "";
-        string? r = Str(root, "ref");
+        string? messageRef = Str(root, "ref");
         string? joinRef = Str(root, "join_ref");
         root.TryGetProperty("payload", out var payload);
 
@@ -314,7 +314,7 @@ public sealed class SupabaseRealtimeClient : IDisposable
         if (ev == "phx_reply" && topic == "phoenix")
         {
             lock (_gate)
-                if (r is not null && r == _pendingHeartbeat)
+                if (messageRef is not null && messageRef == _pendingHeartbeat)
                     _pendingHeartbeat = null;
             return;
         }
@@ -331,7 +331,7 @@ public sealed class SupabaseRealtimeClient : IDisposable
                 // A rejected join arrives as a reply to the join's ref with a status other
                 // than "ok"; without this the screen would sit on its loaded data thinking it
                 // was live.
-                if (r is not null && r == ch.JoinRef
+                if (messageRef is not null && messageRef == ch.JoinRef
                     && Str(payload, "status") != "ok")
                 {
                     Log?.Invoke("realtime: join " + ch.Key + " refused: "
@@ -413,15 +413,15 @@ public sealed class SupabaseRealtimeClient : IDisposable
             var changes = new JsonArray();
             foreach (var spec in ch.Changes)
             {
-                var o = new JsonObject
+                var entry = new JsonObject
                 {
                     ["event"] = spec.Event,
                     ["schema"] = spec.Schema,
                     ["table"] = spec.Table,
                 };
                 if (!string.IsNullOrEmpty(spec.Filter))
-                    o["filter"] = spec.Filter;
-                changes.Add(o);
+                    entry["filter"] = spec.Filter;
+                changes.Add(entry);
             }
             var join = new JsonObject
             {
@@ -494,10 +494,10 @@ public sealed class SupabaseRealtimeClient : IDisposable
             }
             // The token is fetched again first, since a refused join may be down to an expired
             // one; an empty result keeps the old token.
-            string t = await _getAccessToken().ConfigureAwait(false);
+            string token = await _getAccessToken().ConfigureAwait(false);
             lock (_gate)
-                if (!string.IsNullOrEmpty(t))
-                    _token = t;
+                if (!string.IsNullOrEmpty(token))
+                    _token = token;
             await EnsureJoinedAsync(ch).ConfigureAwait(false);
         });
     }
@@ -535,8 +535,7 @@ public sealed class SupabaseRealtimeClient : IDisposable
     /// </summary>
     private string NextRef()
     {
-        int n = ++_nextRef;
-        return n.ToString();
+        return (++_nextRef).ToString();
     }
 
     private string NextRefLocked()
