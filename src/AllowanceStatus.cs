@@ -150,19 +150,19 @@ public sealed record AllowanceStatus(
         // Any other root shape, or an allowance value that is an array or scalar, yields null
         // rather than throwing.
         if (root.ValueKind != JsonValueKind.Object ||
-            !root.TryGetProperty("allowance", out var a) ||
-            a.ValueKind != JsonValueKind.Object)
+            !root.TryGetProperty("allowance", out var allowance) ||
+            allowance.ValueKind != JsonValueKind.Object)
             return null;
 
         // Chat's block: meters.chat under a split payload, every field at
         // the top level otherwise.
-        var chat = ParseBlock(a);
+        var chat = ParseBlock(allowance);
         // Only a literal JSON true counts; "true" as a string or 1 leaves the payload flat.
-        var split = a.TryGetProperty("split", out var splitEl) && splitEl.ValueKind == JsonValueKind.True;
+        var split = allowance.TryGetProperty("split", out var splitEl) && splitEl.ValueKind == JsonValueKind.True;
         AllowanceStatus voice = null;
         // With split:true but no meters object, chat stays the top-level block and Voice stays
         // null.
-        if (split && a.TryGetProperty("meters", out var meters) && meters.ValueKind == JsonValueKind.Object)
+        if (split && allowance.TryGetProperty("meters", out var meters) && meters.ValueKind == JsonValueKind.Object)
         {
             // A malformed meters.chat keeps the top-level parse as chat's block instead of
             // dropping it.
@@ -173,7 +173,7 @@ public sealed record AllowanceStatus(
         }
 
         // The shared clock belongs to the snapshot, not to either meter.
-        chat = chat with { Split = split, Voice = voice, FirstWeekUntilUtc = Time(a, "firstWeekUntil") };
+        chat = chat with { Split = split, Voice = voice, FirstWeekUntilUtc = Time(allowance, "firstWeekUntil") };
 
         // Shown when the chat block has something to show, or when only
         // voice does.
@@ -188,17 +188,17 @@ public sealed record AllowanceStatus(
         return chat;
     }
 
-    private static AllowanceStatus ParseBlock(JsonElement a) => new(
-        Bool(a, "capped"),
-        Int(a, "dailyPct"),
-        Int(a, "weeklyPct"),
-        Bool(a, "overDaily"),
-        Bool(a, "overWeekly"),
-        Time(a, "dailyResetsAt"),
-        Time(a, "weeklyResetsAt"),
-        Bool(a, "bonusActive"),
-        Int(a, "bonusPctLeft"),
-        Time(a, "bonusUntil"));
+    private static AllowanceStatus ParseBlock(JsonElement block) => new(
+        Bool(block, "capped"),
+        Int(block, "dailyPct"),
+        Int(block, "weeklyPct"),
+        Bool(block, "overDaily"),
+        Bool(block, "overWeekly"),
+        Time(block, "dailyResetsAt"),
+        Time(block, "weeklyResetsAt"),
+        Bool(block, "bonusActive"),
+        Int(block, "bonusPctLeft"),
+        Time(block, "bonusUntil"));
 
     /// <summary>
     /// GetInt32 throws on a fractional or out-of-range number such as 80.5, which Parse does not
