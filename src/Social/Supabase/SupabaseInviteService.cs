@@ -23,12 +23,12 @@ internal sealed class SupabaseInviteService : IInviteService
         {
             // A stale cached party id must fail locally instead of issuing a code.
             if (b.CurrentParty is null || b.CurrentParty.Id != partyId)
-                return (SocialResult<PartyInviteLink>)SocialError.NotInParty;
+                return SocialError.NotInParty;
         }
         SocialApi.Reply r = await b.Api
             .CallAsync("party-invite", new { op = "link" }, authenticated: true)
             .ConfigureAwait(false);
-        if (!r.Ok) return (SocialResult<PartyInviteLink>)r.Error;
+        if (!r.Ok) return r.Error;
         string code = SocialJson.Str(r.Body, "code") ?? "";
         return SocialResult<PartyInviteLink>.Success(new PartyInviteLink(code,
             SocialJson.Str(r.Body, "url") ?? SocialLimits.InviteLinkBase + code,
@@ -58,7 +58,7 @@ internal sealed class SupabaseInviteService : IInviteService
             if (r.Error == SocialError.Network)
                 lock (b.Gate)
                     if (b.PendingInviteCode == null) b.PendingInviteCode = code;
-            return (SocialResult<PendingInviteOutcome>)r.Error;
+            return r.Error;
         }
         string outcome = SocialJson.Str(r.Body, "outcome");
         switch (outcome)

@@ -49,7 +49,7 @@ internal sealed class SupabasePartyChat : IPartyChat
         // Empty or whitespace-only text reports success without any request going out.
         if (body.Length == 0) return SocialResult.Success;   // whitespace only
         if (SocialLimits.MessageLength(body) > SocialLimits.PartyMessageMaxLength)
-            return (SocialResult)SocialError.MessageTooLong;
+            return SocialError.MessageTooLong;
         return await Post(new { op = "send", text = body });
     }
 
@@ -58,12 +58,12 @@ internal sealed class SupabasePartyChat : IPartyChat
     {
         string description = (caption ?? "").Trim();
         if (SocialLimits.MessageLength(description) > SocialLimits.PartyMessageMaxLength)
-            return (SocialResult)SocialError.MessageTooLong;
+            return SocialError.MessageTooLong;
         // GIFs may be up to 2,000,000 bytes and any other type up to 400,000, so a 500,000-byte
         // PNG is refused while the same size as a GIF is sent.
         int cap = image.Mime == "image/gif" ? SocialLimits.PartyImageMaxGifBytes : SocialLimits.PartyImageMaxJpegBytes;
         if (image.Bytes.Length == 0 || image.Bytes.Length > cap)
-            return (SocialResult)SocialError.NotAllowed;
+            return SocialError.NotAllowed;
         return await Post(new
         {
             op = "image",
@@ -106,16 +106,16 @@ internal sealed class SupabasePartyChat : IPartyChat
         }
         SocialApi.Reply r = await b.Api.CallAsync("party-message",
             new { op = "media", messageId }, authenticated: true).ConfigureAwait(false);
-        if (!r.Ok) return (SocialResult<byte[]>)r.Error;
+        if (!r.Ok) return r.Error;
         string url = SocialJson.Str(r.Body, "url");
-        if (string.IsNullOrEmpty(url)) return (SocialResult<byte[]>)SocialError.NotFound;
+        if (string.IsNullOrEmpty(url)) return SocialError.NotFound;
         try
         {
             byte[] data = await Download.GetByteArrayAsync(url).ConfigureAwait(false);
             RememberImage(messageId, data);
             return SocialResult<byte[]>.Success(data);
         }
-        catch (Exception) { return (SocialResult<byte[]>)SocialError.Network; }
+        catch (Exception) { return SocialError.Network; }
     }
 
     public async Task<SocialResult> ShareReplyAsync(string sourceGame, string replyText)
@@ -128,7 +128,7 @@ internal sealed class SupabasePartyChat : IPartyChat
                                                            string game, string usageEventId)
     {
         // Wingman replies are refused locally unless they carry a usage event id.
-        if (string.IsNullOrWhiteSpace(usageEventId)) return (SocialResult)SocialError.NotAllowed;
+        if (string.IsNullOrWhiteSpace(usageEventId)) return SocialError.NotAllowed;
         return await Post(new
         {
             op = "wingman",
@@ -145,10 +145,10 @@ internal sealed class SupabasePartyChat : IPartyChat
         // The party id is read only to check membership; the request body itself does not carry
         // it.
         lock (b.Gate) partyId = b.CurrentParty?.Id;
-        if (partyId is null) return (SocialResult)SocialError.NotInParty;
+        if (partyId is null) return SocialError.NotInParty;
         SocialApi.Reply r = await b.Api.CallAsync("party-message", body, authenticated: true).ConfigureAwait(false);
 
-        if (!r.Ok) return (SocialResult)r.Error;
+        if (!r.Ok) return r.Error;
         if (r.Body.TryGetProperty("message", out JsonElement m) && m.ValueKind == JsonValueKind.Object)
         {
             var message = SocialJson.Message(m);
