@@ -111,7 +111,7 @@ public static class Dota2LiveContextExplainer
             parts.Add("items " + string.Join(", ", s.Items.Select(Dota2ContextRenderer.ItemDisplayName)));
 
         string state = s.Phase == Dota2Phase.Dead
-            ? $" {AliveDeadDead(s, nowUtc)}"
+            ? $" {DeadPhrase(s, nowUtc)}"
             : " Alive.";
         string live = $"Live from Dota's feed ({UpdatePhrase(feedAge)}): {string.Join(", ", parts)}.{state}";
 
@@ -183,7 +183,7 @@ public static class Dota2LiveContextExplainer
         return gold >= cost ? "can buy back" : "can't afford buyback";
     }
 
-    private static string AliveDeadDead(Dota2Snapshot s, DateTime nowUtc)
+    private static string DeadPhrase(Dota2Snapshot s, DateTime nowUtc)
     {
         if (s.RespawnSecondsLive is { } live)
         {
