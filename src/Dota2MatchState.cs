@@ -155,15 +155,15 @@ public static class Dota2MatchState
             || playerSlot.ValueKind != JsonValueKind.Number)
             return;
 
-        string? matchId2 = null;
-        string? ownTeamName2 = null, myRole2 = null, myRoleSource2 = null, heroName2 = null, matchState2 = null;
-        string? winner2 = null;
-        int? radiantScore2 = null, direScore2 = null, durationSeconds2 = null;
-        int? kills2 = null, deaths2 = null, assists2 = null, gpm2 = null, xpm2 = null;
-        string? accountId2 = null;
+        string? persistMatchId = null;
+        string? ownTeamName = null, myRole = null, myRoleSource = null, heroName = null, matchState = null;
+        string? winner = null;
+        int? radiantScore = null, direScore = null, durationSeconds = null;
+        int? kills = null, deaths = null, assists = null, gpm = null, xpm = null;
+        string? accountId = null;
         int persistVersion = 0;
-        IReadOnlyList<Dota2AllyEntry>? allies2 = null;
-        IReadOnlyList<Dota2EnemyEntry>? enemies2 = null;
+        IReadOnlyList<Dota2AllyEntry>? allies = null;
+        IReadOnlyList<Dota2EnemyEntry>? enemies = null;
         Dota2Snapshot? readySnapshot = null;
 
         lock (StateLock)
@@ -183,14 +183,14 @@ public static class Dota2MatchState
 
             // Captured before _current is replaced, so the switch from "0" to a real ID can still
             // be detected.
-            var prevMatchIdForNextMatch = _current?.MatchId;
+            var previousMatchId = _current?.MatchId;
             if (_current is null || _current.MatchId != matchId)
             {
                 _current = CreatePerMatchState(matchId);
 
                 // A role recorded while the match was unkeyed carries over only when the very next
                 // match is real; any other switch simply clears it.
-                if (prevMatchIdForNextMatch == "0" && isRealMatchId)
+                if (previousMatchId == "0" && isRealMatchId)
                 {
                     // A role restored from the match file wins over the pending one.
                     if (_current.MyRole is null && _pendingRoleBeforeRealMatch is not null)
@@ -242,49 +242,49 @@ public static class Dota2MatchState
             // Unkeyed ("0") matches are never written to disk, so no "0.json" file is produced.
             if (isRealMatchId && (heroChanged || stateChanged))
             {
-                matchId2 = matchId;
-                ownTeamName2 = _current.OwnTeamName;
-                myRole2 = _current.MyRole;
-                myRoleSource2 = _current.MyRoleSource;
-                heroName2 = _current.HeroName;
+                persistMatchId = matchId;
+                ownTeamName = _current.OwnTeamName;
+                myRole = _current.MyRole;
+                myRoleSource = _current.MyRoleSource;
+                heroName = _current.HeroName;
                 // persistState can only be null here when the hero changed, in which case the last
                 // persisted state is written again unchanged.
-                matchState2 = persistState ?? _current.LastPersistedMatchState;
-                allies2 = _current.DraftAllies ?? [];
-                enemies2 = _current.DraftEnemies ?? [];
-                radiantScore2 = _current.RadiantScore;
-                direScore2 = _current.DireScore;
+                matchState = persistState ?? _current.LastPersistedMatchState;
+                allies = _current.DraftAllies ?? [];
+                enemies = _current.DraftEnemies ?? [];
+                radiantScore = _current.RadiantScore;
+                direScore = _current.DireScore;
                 // Results and final stats are written only for ended matches; earlier writes store
                 // null for them.
-                winner2 = matchState2 == "ended" ? _current.WinTeam : null;
-                durationSeconds2 = matchState2 == "ended" ? _current.GameClockSeconds : null;
-                kills2 = matchState2 == "ended" ? _current.Kills : null;
-                deaths2 = matchState2 == "ended" ? _current.Deaths : null;
-                assists2 = matchState2 == "ended" ? _current.Assists : null;
-                gpm2 = matchState2 == "ended" ? _current.Gpm : null;
-                xpm2 = matchState2 == "ended" ? _current.Xpm : null;
+                winner = matchState == "ended" ? _current.WinTeam : null;
+                durationSeconds = matchState == "ended" ? _current.GameClockSeconds : null;
+                kills = matchState == "ended" ? _current.Kills : null;
+                deaths = matchState == "ended" ? _current.Deaths : null;
+                assists = matchState == "ended" ? _current.Assists : null;
+                gpm = matchState == "ended" ? _current.Gpm : null;
+                xpm = matchState == "ended" ? _current.Xpm : null;
                 // The player's Steam account id, so match history can be tied to the profile.
-                accountId2 = matchState2 == "ended" ? _current.AccountId : null;
+                accountId = matchState == "ended" ? _current.AccountId : null;
                 // The version is taken under StateLock, so versions follow the order of state
                 // changes even though the writes themselves run later.
                 persistVersion = ++_current.PersistVersion;
 
-                _current.LastPersistedHeroName = heroName2;
+                _current.LastPersistedHeroName = heroName;
                 if (persistState is not null) _current.LastPersistedMatchState = persistState;
 
                 // The merge event fires only for an ended match with a known role, and again on
                 // any later write while the state is still ended.
-                if (matchState2 == "ended" && myRole2 is not null && snap is not null)
+                if (matchState == "ended" && myRole is not null && snap is not null)
                     readySnapshot = snap;
             }
         }
 
         // File writing and the event are done outside StateLock so the handler and disk work never
         // hold up other writers.
-        if (matchId2 is not null)
-            PersistDraftRoster(matchId2, ownTeamName2, myRole2, allies2!, enemies2!, heroName2, matchState2,
-                radiantScore2, direScore2, winner2, durationSeconds2, kills2, deaths2, assists2,
-                gpm2, xpm2, accountId2, persistVersion, myRoleSource2);
+        if (persistMatchId is not null)
+            PersistDraftRoster(persistMatchId, ownTeamName, myRole, allies!, enemies!, heroName, matchState,
+                radiantScore, direScore, winner, durationSeconds, kills, deaths, assists,
+                gpm, xpm, accountId, persistVersion, myRoleSource);
 
         if (readySnapshot is not null)
             MatchReadyForProfileMerge?.Invoke(readySnapshot);
